@@ -32,7 +32,7 @@ internal class LayoutMode : MonoBehaviour
         if (!Active && down && !Plugin.IsTyping())
         {
             // Returning keeps the same key press from closing the mode it just opened.
-            Start(); return;
+            Open(); return;
         }
         if (Active && down)
         {
@@ -40,7 +40,7 @@ internal class LayoutMode : MonoBehaviour
         }
     }
 
-    private void Start()
+    private void Open()
     {
         Active = true;
         _dragging = null;
