@@ -54,7 +54,6 @@ public partial class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString().ToLowerInvariant());
 }
 
 // A square grid of ground heights centred on its transform, with a biome and marks (cultivated, lava, forest) per vertex.
@@ -167,13 +166,13 @@ public partial class Heightmap : MonoBehaviour
     public bool IsForest(Vector3 p) => (m_marks[Nearest(p)] & Mark.Forest) != 0;
 
     // The terrain edits of this heightmap, made when first needed.
-    public TerrainComp GetAndCreateTerrainCompiler()
+    public TerrainComp GetTerrainComp()
     {
         TerrainComp c = GetComponent<TerrainComp>();
         return c != null ? c : gameObject.AddComponent<TerrainComp>();
     }
 
-    // For building worlds: every vertex inside the radius (square when radius < 0 is not used) gets a value.
+    // Calls f for every vertex within the radius (a square of that half-size when square) with its index and position.
     public void ForEachVertex(Vector3 center, float radius, bool square, Action<int, Vector3> f)
     {
         Ensure();
@@ -236,7 +235,7 @@ public partial class TerrainOp : MonoBehaviour
         {
             Heightmap h = Heightmap.FindHeightmap(q);
             if (h == null || !done.Add(h)) continue;
-            h.GetAndCreateTerrainCompiler().DoOperation(p, m_settings);
+            h.GetTerrainComp().DoOperation(p, m_settings);
         }
         Destroy(gameObject);
     }

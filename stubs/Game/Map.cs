@@ -9,7 +9,7 @@ using UnityEngine.UI;
 public static partial class Version
 {
     // Shared map data: 2 and on carry the explored area; 3 adds each pin's author.
-    public enum SharedMap { V1 = 1, V2 = 2, V3 = 3 }
+    public enum SharedMap { V2 = 2, V3 = 3 }
 }
 
 public static partial class Splatform
@@ -36,8 +36,8 @@ public partial class Localize : MonoBehaviour
 
 public partial class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4, Death, Bed, None }
+    public enum MapMode { Small, Large }
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
 
     public partial class PinData
     {
@@ -169,12 +169,6 @@ public partial class Minimap : MonoBehaviour
             for (int x = cx - r; x <= cx + r; x++)
                 if (x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r)
                     m_explored[y * m_textureSize + x] = true;
-    }
-
-    public bool IsExplored(Vector3 p)
-    {
-        int x = (int)Math.Floor(p.x / m_pixelSize) + m_textureSize / 2, y = (int)Math.Floor(p.z / m_pixelSize) + m_textureSize / 2;
-        return x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && m_explored[y * m_textureSize + x];
     }
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L,
@@ -388,12 +382,13 @@ public static partial class World
         return portal;
     }
 
-    // A map table with its read and write switches, each a box to aim at and use.
+    // A map table piece (set its creator with Piece.SetCreator) with its read and write switches, each a box to aim at and use.
     public static MapTable AddMapTable(Vector3 pos)
     {
         var go = new GameObject("map_table");
         go.transform.position = pos;
         go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>().m_name = "Map table";
         Switch Part(string name, float x)
         {
             var part = new GameObject(name);

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public static partial class StringExtensionMethods
@@ -31,12 +30,11 @@ public partial struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static partial class ZDOExtraData
 {
-    public enum ConnectionType { None, Portal }
+    public enum ConnectionType { Portal }
 }
 
 // The keys the plugin and the stand-in read from ZDOs.
@@ -82,12 +80,7 @@ public partial class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out var v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out var v) ? v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(int hash, int value) => m_ints[hash] = value;
@@ -95,12 +88,7 @@ public partial class ZDO
     public void Set(int hash, long value) => m_longs[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value;
     public void Set(int hash, byte[] value) => m_byteArrays[hash] = value;
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out var id) ? id : ZDOID.None;
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target)
@@ -247,7 +235,6 @@ public partial class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_isAdmin;
     public ZNetPeer GetServerPeer() => m_isServer || m_peers.Count == 0 ? null : m_peers[0];
-    public List<ZNetPeer> GetPeers() => m_peers;
 }
 
 // Prefabs by name and the live instance of each ZDO.
@@ -317,14 +304,9 @@ public partial class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
-    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid() && ZDOMan.instance != null) m_zdo.SetOwner(ZDOMan.instance.GetSessionID()); }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, args) => f(sender);
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)ZRoutedRpc.Copy(args[0]));
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)ZRoutedRpc.Copy(args[0]), (U)ZRoutedRpc.Copy(args[1]));
 
     // Every peer shares the one instance, so the call runs its handler here, sent by this peer.
     public void InvokeRPC(string method, params object[] parameters)
@@ -345,30 +327,18 @@ public partial class ZPackage
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(byte[] data) { m_writer.Write(data.Length); m_writer.Write(data); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
 }
 

@@ -85,7 +85,6 @@ public partial class Piece : MonoBehaviour
             if (piece.Counts() && Vector3.Distance(piece.transform.position, point) < radius) { pieces.Add(piece); piece.GetSnapPoints(points); }
     }
 
-    public static List<Piece> GetAllPieces() => s_allPieces;
 }
 
 // A piece's health, wear and support; its highlight goes through the material tints.
@@ -285,7 +284,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable
     public float m_checkTerrainOffset = 0.2f;
     public float m_coverCheckOffset = 0.5f;
     public bool m_canTurnOff;
-    public GameObject m_enabledObject;
     ZNetView m_nview;
     bool m_blocked;
     bool m_wet;
@@ -314,7 +312,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable
             float burn = Time.deltaTime / Mathf.Max(0.01f, m_secPerFuel) * (m_wet ? 2f : 1f);
             zdo.Set(ZDOVars.s_fuel, Mathf.Max(0f, zdo.GetFloat(ZDOVars.s_fuel, 0f) - burn));
         }
-        if (m_enabledObject != null) m_enabledObject.SetActive(IsBurning() && !m_blocked);
     }
 
     void CheckEnvironment()

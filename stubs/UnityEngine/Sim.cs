@@ -17,7 +17,7 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, double>> s_pendingDestroy = new List<KeyValuePair<Object, double>>();
         static readonly List<KeyCode> s_releaseNext = new List<KeyCode>();
 
-        internal sealed class InvokeEntry { public MonoBehaviour Owner; public string Method; public double At; public float Repeat; }
+        internal sealed partial class InvokeEntry { public MonoBehaviour Owner; public string Method; public double At; public float Repeat; }
 
         // ---- frames ----
         public static void Frame(float dt = 1f / 60f)
