@@ -154,7 +154,7 @@ public partial class SEMan
     public static readonly int s_statusEffectShelter = "Shelter".GetStableHashCode();
 }
 
-public enum GlobalKeys { NoWorkbench, TeleportAll }
+public enum GlobalKeys { NoWorkbench, TeleportAll, NoBuildCost }
 
 public interface Hoverable
 {

@@ -56,7 +56,7 @@ public partial class Piece : MonoBehaviour
     }
     public long GetCreator() => NView != null && NView.IsValid() ? NView.GetZDO().GetLong(ZDOVars.s_creator, m_creator) : m_creator;
 
-    public GlobalKeys FreeBuildKey() => Enum.TryParse("NoBuildCost", out GlobalKeys k) ? k : (GlobalKeys)(-1);
+    public GlobalKeys FreeBuildKey() => GlobalKeys.NoBuildCost;
 
     static readonly int s_colorId = Shader.PropertyToID("_Color");
     static readonly int s_emissionId = Shader.PropertyToID("_EmissionColor");

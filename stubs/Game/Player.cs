@@ -146,6 +146,7 @@ public partial class Player : Humanoid
         if (flat.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(flat.normalized);
         SetControls(transform.rotation * move, input && ZInput.GetButton("Jump"), input && ZInput.GetButton("Crouch"),
             input && ZInput.GetButton("Run"), false, false);
+        if (IsAttached() && (m_moveDir.sqrMagnitude > 0.0001f || (input && ZInput.GetButtonDown("Jump")))) AttachStop(); // stands up
         UpdateMove(Time.deltaTime);
         UpdateHover();
         if (input && m_hovering != null && ZInput.GetButtonDown("Use"))
@@ -154,6 +155,7 @@ public partial class Player : Humanoid
             if (target != null) target.Interact(this, false, ZInput.GetButton("AltPlace"));
         }
         UpdatePlacement(input, Time.deltaTime);
+        UpdateTerrainTool(input);
         AutoPickup();
         if (m_stamina < m_maxStamina) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * Time.deltaTime);
     }
@@ -177,7 +179,7 @@ public partial class Player : Humanoid
     void UpdateHover()
     {
         Ray ray = AimRay();
-        m_hovering = Physics.Raycast(ray, out RaycastHit hit, 50f, m_interactMask)
+        m_hovering = Physics.Raycast(ray, out RaycastHit hit, 50f, m_interactMask, QueryTriggerInteraction.Ignore) // areas can't be aimed at
             && Vector3.Distance(hit.point, GetEyePoint()) <= m_maxInteractDistance ? hit.collider.gameObject : null;
     }
 

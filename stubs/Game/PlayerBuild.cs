@@ -37,10 +37,10 @@ public partial class Player
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
     public PlacementStatus GetPlacementStatus() => m_placementStatus;
 
-    // The camera's aim (or the eyes' when there is no camera).
+    // The camera's aim for the local player (another player, or no camera: the eyes').
     public Ray AimRay()
     {
-        if (GameCamera.instance != null) return new Ray(GameCamera.instance.transform.position, GameCamera.instance.transform.forward);
+        if (GameCamera.instance != null && this == m_localPlayer) return new Ray(GameCamera.instance.transform.position, GameCamera.instance.transform.forward);
         return new Ray(GetEyePoint(), m_lookDir);
     }
 
@@ -111,11 +111,11 @@ public partial class Player
         m_placementGhost.SetActive(true);
         m_placementGhost.transform.position = point;
         m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
-        m_placementStatus = PlacementStatus.Valid;
-        if (selected.m_groundOnly && heightmap == null) m_placementStatus = PlacementStatus.Invalid;
+        m_placementStatus = CheckPlacement(selected, m_placementGhost, point, normal, onPiece, heightmap, water);
+        if (m_placementStatus != PlacementStatus.Valid) { }
         else if (selected.m_craftingStation != null && !PlacementCostDisabled
                  && !(ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench))
-                 && CraftingStation.HaveBuildStationInRange(selected.m_craftingStation.m_name, point) == null)
+                 && CraftingStation.HaveBuildStationInRange(selected.m_craftingStation.m_name, transform.position) == null) // judged at the player
             m_placementStatus = PlacementStatus.Invalid;
         else if (Location.IsInsideNoBuildLocation(point)) m_placementStatus = PlacementStatus.NoBuildZone;
         else if (!PrivateArea.CheckAccess(point, 0f, flashGuardStone, false)) m_placementStatus = PlacementStatus.PrivateZone;

@@ -8,7 +8,10 @@ public static partial class World
     {
         { "item_hammer", "Hammer" }, { "item_hoe", "Hoe" }, { "item_cultivator", "Cultivator" },
         { "msg_invalidplacement", "Invalid placement" }, { "msg_missingrequirement", "Missing requirements" },
-        { "msg_staminarequired", "Not enough stamina" },
+        { "msg_staminarequired", "Not enough stamina" }, { "biome_meadows", "Meadows" }, { "biome_ocean", "Ocean" },
+        { "msg_extensionmissingstation", "Needs a station nearby" }, { "msg_needspace", "Needs more space" },
+        { "biome_swamp", "Swamp" }, { "biome_mountain", "Mountain" }, { "biome_blackforest", "Black Forest" }, { "biome_plains", "Plains" },
+        { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_mistlands", "Mistlands" },
     };
 
     // The world: the game's singletons, flat ground at height 0 and the local player at the origin, out of the intro,

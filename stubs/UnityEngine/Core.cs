@@ -97,8 +97,9 @@ namespace UnityEngine
             foreach (Object o in Object.Live.Values) if (o is T t && !o.m_destroyed) list.Add(t);
             return list.ToArray();
         }
-        // The stand-in ships no resource folders, so nothing is found under any path.
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
+        // The loaded assets of that type (no scene object) whose name starts with the path.
+        public static T[] LoadAll<T>(string path) where T : Object
+            => System.Array.FindAll(FindObjectsOfTypeAll<T>(), o => !(o is GameObject) && !(o is Component) && (o.name ?? "").StartsWith(path));
     }
 
     public sealed partial class GameObject : Object
