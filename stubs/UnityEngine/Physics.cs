@@ -32,6 +32,9 @@ namespace UnityEngine
 
     public partial class Collider : Component
     {
+        internal static readonly List<Collider> All = new List<Collider>();
+        public Collider() { All.Add(this); }
+        internal override void OnClone() { All.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
@@ -320,9 +323,10 @@ namespace UnityEngine
         {
             var list = new List<Collider>();
             bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && QueriesHitTriggers;
-            foreach (var o in Object.Live.Values)
+            Collider.All.RemoveAll(c => c.m_destroyed);
+            foreach (var c in Collider.All)
             {
-                if (!(o is Collider c) || c.m_destroyed || !c.enabled || !c.gameObject.activeInHierarchy || c.isTrigger && !triggers) continue;
+                if (c.m_destroyed || !c.enabled || !c.gameObject.activeInHierarchy || c.isTrigger && !triggers) continue;
                 int layer = c.gameObject.layer;
                 if (layer < 0 || layer > 31 || (mask & (1 << layer)) == 0) continue;
                 list.Add(c);

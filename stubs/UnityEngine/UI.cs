@@ -183,5 +183,14 @@ namespace UnityEngine.UI
         // A copy made by Instantiate gets its own event holding the original's listeners.
         internal override void OnClone() { var e = new ToggleEvent(); onValueChanged?.CopyTo(e); onValueChanged = e; }
         public void SetIsOnWithoutNotify(bool value) { _isOn = value; }
+        // A left click inside its screen rect (overlay canvas: world = screen pixels) flips it.
+        private void Update()
+        {
+            if (!Input.GetMouseButtonDown(0) || !(transform is RectTransform rt)) return;
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            Vector3 m = Input.mousePosition;
+            if (m.x >= c[0].x && m.x <= c[2].x && m.y >= c[0].y && m.y <= c[2].y) isOn = !isOn;
+        }
     }
 }

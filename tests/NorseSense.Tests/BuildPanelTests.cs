@@ -42,7 +42,7 @@ namespace NorseSense.Tests
             return floor;
         }
 
-        // A 4 x 4 m hut around the origin's back (walls at z -3 and 1, x -2 and 2), 3 m high, roofed; returns its front wall.
+        // A roofed 4 x 4 m hut, 3 m high, the origin 1 m inside its front wall (walls at z -3 and 1, x -2 and 2); returns the front wall.
         static Piece Hut()
         {
             World.AddPiece("wall", "$piece_wall", new Vector3(0f, 0f, -3f), new Vector3(4.2f, 3f, 0.2f));

@@ -186,7 +186,10 @@ namespace NorseSense.Tests
             Player.PlacePiece(Seed.GetComponent<Piece>(), new Vector3(3.3f, 0f, 3f), Quaternion.identity, false, false);
             Sim.Frames(20);
             Assert.Equal(2, Rings("PlantRing").Count);
-            Assert.Single(Sim.Drawn, d => d.Kind == "Label" && d.Text.Contains("too close"));
+            Plant crowded = Planted().Single(p => p.GetStatus() == Plant.Status.NotEnoughSpace);
+            Assert.Equal(3.3f, crowded.transform.position.x, 3);
+            Vector3 over = Camera.main.WorldToScreenPoint(crowded.transform.position + Vector3.up * 0.3f);
+            Assert.Equal(over.x, Sim.Drawn.Single(d => d.Kind == "Label" && d.Text.Contains("too close")).Rect.center.x, 0);
         }
     }
 }
