@@ -45,7 +45,7 @@ public partial class Player
     }
 
     bool AimHit(int mask, out RaycastHit hit) =>
-        Physics.Raycast(AimRay(), out hit, 50f, mask) && Vector3.Distance(hit.point, GetEyePoint()) <= m_maxPlaceDistance;
+        Physics.Raycast(AimRay(), out hit, 50f, mask, QueryTriggerInteraction.Ignore) && Vector3.Distance(hit.point, GetEyePoint()) <= m_maxPlaceDistance;
 
     public Piece GetHoveringPiece() => InPlaceMode() && AimHit(m_removeRayMask, out RaycastHit hit) ? hit.collider.GetComponentInParent<Piece>() : null;
 
@@ -112,7 +112,7 @@ public partial class Player
         m_placementGhost.transform.position = point;
         m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
         m_placementStatus = CheckPlacement(selected, m_placementGhost, point, normal, onPiece, heightmap, water);
-        if (m_placementStatus != PlacementStatus.Valid) { }
+        if (m_placementStatus != PlacementStatus.Valid) { } // the piece's own checks failed first (PlayerPlacement.cs)
         else if (selected.m_craftingStation != null && !PlacementCostDisabled
                  && !(ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench))
                  && CraftingStation.HaveBuildStationInRange(selected.m_craftingStation.m_name, transform.position) == null) // judged at the player

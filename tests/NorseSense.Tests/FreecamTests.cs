@@ -151,10 +151,10 @@ namespace NorseSense.Tests
             LoadBuilding();
             Tap(KeyCode.F10);
             Fly(KeyCode.D, 1f);
-            Vector3 left = Cam;
+            Vector3 flown = Cam;
             Tap(KeyCode.F10);
             Tap(KeyCode.F10);
-            Assert.True(Vector3.Distance(left, Cam) < 0.01f);
+            Assert.True(Vector3.Distance(flown, Cam) < 0.01f);
 
             Tap(KeyCode.F10);
             Player.transform.position = new Vector3(0f, 0f, 3f);
