@@ -131,7 +131,7 @@ internal class ServerLimits : MonoBehaviour
         pkg.Write(entries.Length);
         foreach (var entry in entries)
         {
-            pkg.Write(entry.Definition.Key);
+            pkg.Write(entry.Definition.Section + "/" + entry.Definition.Key);
             pkg.Write(entry.GetSerializedValue());
         }
 
@@ -183,7 +183,7 @@ internal class ServerLimits : MonoBehaviour
     {
         value = default;
 
-        if (!Server.TryGetValue(entry.Definition.Key, out var text)) return false;
+        if (!Server.TryGetValue(entry.Definition.Section + "/" + entry.Definition.Key, out var text)) return false;
 
         try
         {
