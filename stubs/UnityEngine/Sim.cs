@@ -86,7 +86,7 @@ namespace UnityEngine
             Object.Live.Clear();
             Coroutines.Clear(); Invokes.Clear(); s_pendingDestroy.Clear(); s_releaseNext.Clear();
             Input.Held.Clear(); Input.Down.Clear(); Input.Up.Clear(); Input.Typed = ""; Input.Scroll = Vector2.zero; Input.Mouse = Vector3.zero;
-            Time.s_time = 0; Time.s_unscaledTime = 0; Time.deltaTime = 0f; Time.unscaledDeltaTime = 0f; Time.frameCount = 0;
+            Time.deltaTime = 0f; Time.unscaledDeltaTime = 0f; // time runs on across worlds, as in one game session
             Screen.width = 1920; Screen.height = 1080;
             Random.InitState(0);
             Log.Clear();

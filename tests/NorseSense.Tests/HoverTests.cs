@@ -11,7 +11,7 @@ namespace NorseSense.Tests
         {
             World.AimAt(Player, point);
             Sim.Frames(2);
-            return Regex.Replace(Hud.instance.m_hoverText, "<[^>]+>", "");
+            return Plain(Hud.instance.m_hoverText);
         }
 
         static string Plain(string text) => text == null ? null : Regex.Replace(text, "<[^>]+>", "");
