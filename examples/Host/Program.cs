@@ -16,7 +16,7 @@ System.Console.WriteLine("Messages:");
 foreach (string message in MessageHud.instance.m_messages) System.Console.WriteLine("  " + message);
 
 Sim.Tap(KeyCode.F7);
-Sim.Frames(2);
+Sim.Seconds(0.5f);
 System.Console.WriteLine("After F7, drawn on screen:");
 foreach (Drawn drawn in Sim.Drawn)
     if (!string.IsNullOrEmpty(drawn.Text)) System.Console.WriteLine($"  {drawn.Kind} \"{drawn.Text}\" at {drawn.Rect}");
