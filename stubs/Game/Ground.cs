@@ -53,7 +53,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
 }
 
 // A square grid of ground heights centred on its transform, with a biome and marks (cultivated, lava, forest) per vertex.
@@ -187,11 +186,9 @@ public partial class Heightmap : MonoBehaviour
     }
     // Sets the ground (original and current) from a function of x and z.
     public void SetHeights(Func<float, float, float> height) => ForEachVertex(transform.position, Size, true, (i, v) => m_heights[i] = m_baseHeights[i] = height(v.x, v.z));
-    public void SetBiome(Vector3 center, float radius, Biome biome) => ForEachVertex(center, radius, false, (i, v) => m_biomes[i] = biome);
     public void SetMark(Vector3 center, float radius, Mark mark, bool on) => ForEachVertex(center, radius, false, (i, v) => m_marks[i] = on ? m_marks[i] | mark : m_marks[i] & ~mark);
     internal float[] Heights { get { Ensure(); return m_heights; } }
     internal float[] BaseHeights { get { Ensure(); return m_baseHeights; } }
-    internal Mark[] Marks { get { Ensure(); return m_marks; } }
 }
 
 public partial class WorldGenerator
@@ -371,14 +368,6 @@ public partial class PrivateArea : MonoBehaviour
         int n = z.GetInt(ZDOVars.s_permitted, 0);
         for (int i = 0; i < n; i++) if (z.GetLong("pu_id" + i, 0L) == playerID) return true;
         return false;
-    }
-    public void AddPermitted(long playerID)
-    {
-        ZDO z = Zdo;
-        if (z == null || IsPermitted(playerID)) return;
-        int n = z.GetInt(ZDOVars.s_permitted, 0);
-        z.Set("pu_id" + n, playerID);
-        z.Set(ZDOVars.s_permitted, n + 1);
     }
     bool HaveLocalAccess()
     {

@@ -34,7 +34,6 @@ namespace UnityEngine
             set { if (this is Component c && !ReferenceEquals(c.m_gameObject, null)) c.m_gameObject.m_name = value; else m_name = value ?? ""; }
         }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
@@ -78,12 +77,6 @@ namespace UnityEngine
             foreach (Object o in Live.Values)
                 if (o is T t && !o.m_destroyed && InActiveScene(o)) list.Add(t);
             return list.ToArray();
-        }
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (Object o in Live.Values)
-                if (o is T t && !o.m_destroyed && InActiveScene(o)) return t;
-            return null;
         }
         static bool InActiveScene(Object o) =>
             o is GameObject g ? g.activeInHierarchy : !(o is Component c) || (c.m_gameObject != null && c.m_gameObject.activeInHierarchy);
@@ -140,7 +133,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (Component c in m_components) if (c is T t) return t; return default; }
         public Component GetComponent(Type type) { foreach (Component c in m_components) if (type.IsInstanceOfType(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (Component c in m_components) if (c is T t) results.Add(t); }
         public Component[] GetComponents(Type type) { var l = new List<Component>(); foreach (Component c in m_components) if (type.IsInstanceOfType(c)) l.Add(c); return l.ToArray(); }
@@ -187,7 +179,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => m_gameObject.CompareTag(t);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
         public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
@@ -215,8 +206,6 @@ namespace UnityEngine
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
-        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -239,28 +228,15 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void LookAt(Vector3 worldPosition) { Vector3 d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 eulers) => localRotation = m_localRotation * Quaternion.Euler(eulers);
-        public void Translate(Vector3 t) => position += TransformDirection(t);
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (m_parent == null) return; var l = m_parent.m_children; l.Remove(this); l.Insert(Math.Max(0, Math.Min(i, l.Count)), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
         public Transform Find(string n)
@@ -314,14 +290,7 @@ namespace UnityEngine
         // The OnGUI call for the GUI phase; the delegate's Target is this behaviour.
         internal void RunOnGUI() { if (isActiveAndEnabled) Sim.Call(this, "OnGUI"); }
         public Coroutine StartCoroutine(IEnumerator routine) => Sim.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in Sim.Coroutines) if (c.m_owner == this && c.m_root == routine) c.m_done = true; }
         public void StopAllCoroutines() { foreach (Coroutine c in Sim.Coroutines) if (c.m_owner == this) c.m_done = true; }
-        public void Invoke(string methodName, float time) => Sim.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Sim.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Sim.Invokes.RemoveAll(i => i.Owner == this);
-        public void CancelInvoke(string methodName) => Sim.Invokes.RemoveAll(i => i.Owner == this && i.Method == methodName);
-        public bool IsInvoking(string methodName) => Sim.Invokes.Exists(i => i.Owner == this && i.Method == methodName);
     }
 
     public partial class YieldInstruction { }
@@ -335,7 +304,6 @@ namespace UnityEngine
     public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_owner;
-        internal IEnumerator m_root;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         internal double m_resumeAt;
@@ -373,7 +341,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime => (float)s_unscaledTime;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => (float)s_unscaledTime;
         public static int frameCount { get; internal set; }
     }
 
@@ -387,12 +354,9 @@ namespace UnityEngine
         internal static Vector3 Mouse;
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
         public static Vector3 mousePosition => Mouse;
         public static Vector2 mouseScrollDelta => Scroll;
         public static string inputString => Typed;
@@ -404,12 +368,9 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
-
     public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static partial class Application { }
@@ -427,7 +388,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write("Warning: ", message);
         public static void LogWarning(object message, Object context) => Write("Warning: ", message);
         public static void LogError(object message) => Write("Error: ", message);
-        public static void LogError(object message, Object context) => Write("Error: ", message);
         public static void LogException(Exception e) => Write("Exception: ", e);
     }
 }

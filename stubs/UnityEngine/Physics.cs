@@ -73,7 +73,7 @@ namespace UnityEngine
     // A mesh collider is treated as the box of its mesh's bounds (a unit box without a mesh).
     public partial class MeshCollider : Collider
     {
-        public bool convex { get; set; }
+        public bool convex { get; }
         public Mesh sharedMesh { get; set; }
         internal override Shape ShapeAt(Vector3 pos, Quaternion rot) => sharedMesh != null
             ? Shape.Box(pos, rot, sharedMesh.bounds.center, sharedMesh.bounds.size, transform.lossyScale)

@@ -11,13 +11,10 @@ namespace UnityEngine
         internal static bool InFrame;
         public static readonly List<string> Log = new List<string>();
         public static List<KeyCode> KeysDown => Input.Down;
-        public static List<KeyCode> KeysUp => Input.Up;
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
-        internal static readonly List<InvokeEntry> Invokes = new List<InvokeEntry>();
         static readonly List<KeyValuePair<Object, double>> s_pendingDestroy = new List<KeyValuePair<Object, double>>();
         static readonly List<KeyCode> s_releaseNext = new List<KeyCode>();
 
-        internal sealed partial class InvokeEntry { public MonoBehaviour Owner; public string Method; public double At; public float Repeat; }
 
         // ---- frames ----
         public static void Frame(float dt = 1f / 60f)
@@ -33,7 +30,6 @@ namespace UnityEngine
                     if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; Call(b, "Start"); }
                 foreach (MonoBehaviour b in all)
                     if (b.m_started && b.isActiveAndEnabled) Call(b, "Update");
-                RunInvokes();
                 RunCoroutines();
                 foreach (MonoBehaviour b in Behaviours())
                     if (b.m_started && b.isActiveAndEnabled) Call(b, "LateUpdate");
@@ -74,7 +70,6 @@ namespace UnityEngine
         public static void MouseDown(int button) => Press(KeyCode.Mouse0 + button);
         public static void MouseUp(int button) => Release(KeyCode.Mouse0 + button);
         public static void Scroll(float y) => Input.Scroll = new Vector2(Input.Scroll.x, Input.Scroll.y + y);
-        public static void ScreenSize(int w, int h) { Screen.width = w; Screen.height = h; }
 
         // ---- reset between tests ----
         public static void Reset()
@@ -84,7 +79,7 @@ namespace UnityEngine
                 if (o is GameObject g && !g.m_destroyed && g.m_transform.m_parent == null) DestroyNow(g);
             foreach (Object o in new List<Object>(Object.Live.Values)) DestroyNow(o);
             Object.Live.Clear();
-            Coroutines.Clear(); Invokes.Clear(); s_pendingDestroy.Clear(); s_releaseNext.Clear();
+            Coroutines.Clear(); s_pendingDestroy.Clear(); s_releaseNext.Clear();
             Input.Held.Clear(); Input.Down.Clear(); Input.Up.Clear(); Input.Typed = ""; Input.Scroll = Vector2.zero; Input.Mouse = Vector3.zero;
             Time.deltaTime = 0f; Time.unscaledDeltaTime = 0f; // time runs on across worlds, as in one game session
             Screen.width = 1920; Screen.height = 1080;
@@ -321,7 +316,7 @@ namespace UnityEngine
         // ---- coroutines and invokes ----
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_owner = owner, m_root = routine };
+            var co = new Coroutine { m_owner = owner };
             co.m_stack.Push(routine);
             Coroutines.Add(co);
             Step(co);
@@ -360,20 +355,6 @@ namespace UnityEngine
                 Step(co);
             }
             Coroutines.RemoveAll(c => c.m_done);
-        }
-
-        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat) =>
-            Invokes.Add(new InvokeEntry { Owner = owner, Method = method, At = Time.s_time + time, Repeat = repeat });
-
-        static void RunInvokes()
-        {
-            foreach (InvokeEntry i in Invokes.ToArray())
-            {
-                if (Object.IsNull(i.Owner)) { Invokes.Remove(i); continue; }
-                if (i.At > Time.s_time + 1e-6 || !i.Owner.isActiveAndEnabled) continue;
-                if (i.Repeat > 0f) i.At += i.Repeat; else Invokes.Remove(i);
-                Call(i.Owner, i.Method);
-            }
         }
     }
 }

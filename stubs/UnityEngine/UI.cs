@@ -12,8 +12,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { _calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { _calls.Remove(call); }
-        public void RemoveAllListeners() { _calls.Clear(); }
         internal void CopyTo(UnityEvent<T0> target) { target._calls.AddRange(_calls); }
         public void Invoke(T0 arg0) { foreach (var call in _calls.ToArray()) call(arg0); }
     }

@@ -106,6 +106,13 @@ namespace NorseSense.Tests
             World.AddFire(new Vector3(-3f, 0f, -3f), 5f);
             Sim.Seconds(2f);
             Assert.Contains("Raids can come here", Sim.DrawnText());
+
+            // A raid that starts at the base draws its ring.
+            Assert.Empty(Lines("RaidRing"));
+            RandEventSystem.instance.SetRandomEvent(RandEventSystem.instance.m_events[0], Bench);
+            Sim.Seconds(2f);
+            LineRenderer ring = Lines("RaidRing").Single();
+            Assert.All(Enumerable.Range(0, ring.positionCount).Select(ring.GetPosition), p => Assert.InRange(Utils.DistanceXZ(p, Bench), 59.9f, 60.1f));
         }
 
         [Fact]
