@@ -40,7 +40,7 @@ public static partial class World
         gui.AddComponent<TextInput>();
         gui.AddComponent<InventoryGui>();
 
-        GameObject cam = new GameObject("Main Camera");
+        GameObject cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
         cam.AddComponent<GameCamera>();
 

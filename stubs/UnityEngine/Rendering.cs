@@ -260,14 +260,9 @@ namespace UnityEngine
         {
             get
             {
-                Camera first = null;
                 foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
-                {
-                    if (!c.enabled || !c.gameObject.activeInHierarchy) continue;
-                    if (c.gameObject.CompareTag("MainCamera")) return c;
-                    if (first == null) first = c;
-                }
-                return first;
+                    if (c.enabled && c.gameObject.activeInHierarchy && c.gameObject.CompareTag("MainCamera")) return c;
+                return null;
             }
         }
         // Pinhole projection onto Screen.width x Screen.height; z is the depth along the view, negative behind.
