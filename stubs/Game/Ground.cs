@@ -142,7 +142,8 @@ public partial class Heightmap : MonoBehaviour
     {
         if (waterAlwaysOcean && ZoneSystem.instance != null && GetWorldHeight(point, out float h) && h < ZoneSystem.instance.m_waterLevel - oceanLevel)
             return Biome.Ocean;
-        return m_biomes[Nearest(point)];
+        int i = Nearest(point); // Nearest first: it makes the arrays
+        return m_biomes[i];
     }
     // Median when the ground 8 m around has the same biome, else at a biome's edge.
     public BiomeArea GetBiomeArea(Vector3 p)
@@ -160,9 +161,10 @@ public partial class Heightmap : MonoBehaviour
         if (ZoneSystem.instance == null || !GetWorldHeight(p, out float h)) return 0f;
         return Mathf.Max(0f, ZoneSystem.instance.m_waterLevel - h);
     }
-    public bool IsCultivated(Vector3 p) => (m_marks[Nearest(p)] & Mark.Cultivated) != 0;
-    public bool IsLava(Vector3 p) => (m_marks[Nearest(p)] & Mark.Lava) != 0;
-    public bool IsForest(Vector3 p) => (m_marks[Nearest(p)] & Mark.Forest) != 0;
+    Mark MarkAt(Vector3 p) { int i = Nearest(p); return m_marks[i]; }
+    public bool IsCultivated(Vector3 p) => (MarkAt(p) & Mark.Cultivated) != 0;
+    public bool IsLava(Vector3 p) => (MarkAt(p) & Mark.Lava) != 0;
+    public bool IsForest(Vector3 p) => (MarkAt(p) & Mark.Forest) != 0;
 
     // The terrain edits of this heightmap, made when first needed.
     public TerrainComp GetTerrainComp()

@@ -50,9 +50,12 @@ namespace NorseSense.Tests
 
         public void Dispose()
         {
+            // The engine logs an exception thrown in Update or OnGUI and goes on, as the real one does.
+            string error = Sim.Log.FirstOrDefault(line => line.StartsWith("Exception"));
             Unload();
             World.Destroy();
             try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
+            Assert.Null(error);
         }
     }
 }
