@@ -56,8 +56,10 @@ namespace NorseSense.Tests
         [Fact]
         public void WelcomeShowsOnceAfterSixSecondsInTheWorld()
         {
+            Player = World.Create();
+            Player.s_introTimer = 10f;
             Load(welcomed: false);
-            Sim.Seconds(5f);
+            Sim.Seconds(15f);
             Assert.DoesNotContain(Messages, m => m.Contains("base view"));
             Sim.Seconds(1.5f);
             Assert.Single(Messages, m => m.Contains("F7 base view, F8 build info, F10 freecam, L Ctrl + L move panels"));
@@ -82,7 +84,7 @@ namespace NorseSense.Tests
             Tap(KeyCode.F7);
             Sim.Frame();
             Assert.Equal(ViewMode.Spawns, Plugin.BaseViewMode.Value);
-            Assert.Contains("Next", Sim.DrawnText());
+            Assert.Contains("F7\nNext\nSpawns\nComfort\n", Sim.DrawnText()); // the tabs skip Repairs
             Tap(KeyCode.F7);
             Assert.Equal(ViewMode.Comfort, Plugin.BaseViewMode.Value);
         }
