@@ -88,7 +88,8 @@ namespace UnityEngine
         // Draws the state's background; the text of this form is not kept (labels are).
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
         {
-            if ((on ? onNormal : normal).background != null) GUI.Record("Texture", null, position, on);
+            Texture2D bg = (on ? onNormal : normal).background;
+            if (bg != null) GUI.Record("Texture", null, position, on, bg);
         }
 
         public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
@@ -203,12 +204,12 @@ namespace UnityEngine
         }
 
         // Kept on Repaint only, with the rect on the screen (matrix and clips applied); nothing if clipped away.
-        internal static void Record(string kind, string text, Rect local, bool on)
+        internal static void Record(string kind, string text, Rect local, bool on, Texture image = null)
         {
             if (Event.current == null || Event.current.type != EventType.Repaint) return;
             Rect r = Visible(ToScreen(local));
             if (r.width <= 0f || r.height <= 0f) return;
-            GUIPhase.Drawing.Add(new Drawn { Kind = kind, Text = text, Rect = r, On = on });
+            GUIPhase.Drawing.Add(new Drawn { Kind = kind, Text = text, Rect = r, On = on, Image = image });
         }
 
         static bool Hit(Rect local)
@@ -275,9 +276,9 @@ namespace UnityEngine
             return text;
         }
 
-        public static void DrawTexture(Rect position, Texture image) { Record("Texture", null, position, false); }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { Record("Texture", null, position, false); }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { Record("Texture", null, position, false); }
+        public static void DrawTexture(Rect position, Texture image) { Record("Texture", null, position, false, image); }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { Record("Texture", null, position, false, image); }
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { Record("Texture", null, position, false, image); }
 
         public static void BeginClip(Rect position) { PushClip(position, position.position); }
         public static void EndClip() { PopClip(); }
@@ -483,6 +484,7 @@ namespace UnityEngine
         public string Text;
         public Rect Rect;
         public bool On;
+        public Texture Image; // the texture a "Texture" entry drew
     }
 
     // The OnGUI phase of a frame: Layout before each event, the frame's input events, then Repaint.

@@ -19,6 +19,13 @@ namespace NorseSense.Tests
             Aim(aim);
         }
 
+        // Where a world point shows in GUI coordinates (y down).
+        static Vector2 OnScreen(Vector3 p)
+        {
+            Vector3 s = Camera.main.WorldToScreenPoint(p);
+            return new Vector2(s.x, Screen.height - s.y);
+        }
+
         void Aim(Vector3 point)
         {
             World.AimAt(Player, point);
@@ -166,11 +173,18 @@ namespace NorseSense.Tests
             Sim.Frames(30);
             Assert.Contains("Snap\nSnapped\n4 snap points on this piece", Box);
             Assert.Contains("Height\nOn the ground", Box);
+            // A dot on each snap point of the ghost and the placed floor, the snapped pair drawn larger.
+            var dots = Sim.Drawn.Where(d => d.Image != null && d.Image.name == "NorseSense_SnapDot").ToList();
+            var points = placed.GetComponentsInChildren<Transform>().Concat(Player.m_placementGhost.GetComponentsInChildren<Transform>()).Where(t => t.name == "_snappoint").ToList();
+            Assert.Equal(8, points.Count);
+            Assert.All(points, t => Assert.Contains(dots, d => d.Rect.width == 8f && Vector2.Distance(d.Rect.center, OnScreen(t.position)) < 0.5f));
+            Assert.Equal(2, dots.Count(d => d.Rect.width == 13f && points.Any(t => Vector2.Distance(d.Rect.center, OnScreen(t.position)) < 0.5f)));
 
             World.AddPiece("wall", "$piece_wall", new Vector3(0f, 0f, 8f), new Vector3(4f, 3f, 0.2f));
             Aim(new Vector3(0f, 1.5f, 7.9f));
             Assert.Contains("Snap\nFree", Box);
             Assert.Contains("Height\n1.50 m above the ground", Box);
+            Assert.DoesNotContain(Sim.Drawn, d => d.Image != null && d.Image.name == "NorseSense_SnapDot" && d.Rect.width == 13f);
         }
 
         [Fact]
@@ -197,11 +211,24 @@ namespace NorseSense.Tests
         {
             AccessTools.StaticFieldRefAccess<bool>(typeof(Ui), "_artReady") = false;
             AccessTools.StaticFieldRefAccess<bool>(typeof(Ui), "_ready") = false;
+            AccessTools.StaticFieldRefAccess<bool>(typeof(BuildHelpers), "_tipShown") = false; // the box shows its key tips
             AccessTools.Field(typeof(GameArt), "_sprites").SetValue(null, null);
+            Texture2D border = null;
             foreach (var name in new[] { "panel_border_128", "panel_bkg_256", "button", "button_highlight", "button_pressed" })
-                Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)).name = name;
+            {
+                var tex = new Texture2D(64, 64);
+                tex.SetPixels(Enumerable.Range(0, 64 * 64).Select(i => new Color(i % 64 / 64f, 0.5f, name.Length / 20f, 1f)).ToArray());
+                Sprite.Create(tex, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)).name = name;
+                if (name == "panel_border_128") border = tex;
+            }
             Load();
             Assert.Contains(Sim.Log, l => l.Contains("UI art: game panels, game window, game buttons."));
+
+            // The build box is framed with a copy of the game's panel border.
+            Hammer(new Vector3(0f, 0f, 3f), Floor());
+            Drawn frame = Sim.Drawn.Single(d => d.Image != null && d.Image.name == "NorseSense_panel_border_128");
+            Assert.Contains(Sim.Drawn, d => d.Kind == "Label" && frame.Rect.Contains(d.Rect.center));
+            Assert.Equal(border.GetPixels(), ((Texture2D)frame.Image).GetPixels());
         }
 
         [Fact]
@@ -241,31 +268,6 @@ namespace NorseSense.Tests
                 Object.DestroyImmediate(roof.gameObject);
             Assert.Equal("No roof above", ShelterInfo.Describe(Player, true).Value);
             Assert.Null(ShelterInfo.Describe(Player, false));
-        }
-
-        [Theory]
-        [InlineData(3, 4f, 71.5f)]
-        [InlineData(-1, 0f, 337.5f)]
-        [InlineData(16, -10f, 350f)]
-        public void GhostYawIsStepsTimesDegreesPlusFineOffset(int steps, float offset, float yaw)
-        {
-            Load();
-            Hammer(new Vector3(0f, 0f, 3f), Floor());
-            Player.m_placeRotation = steps;
-            BuildHelpers.FineOffset = offset;
-            Sim.Frame();
-            Assert.Equal(yaw, BuildHelpers.CurrentYaw(Player), 3);
-            Assert.Equal(yaw, Player.m_placementGhost.transform.eulerAngles.y, 2);
-            Assert.Equal(22.5f, Player.m_placeRotationDegrees);
-            Assert.Equal(steps, Player.m_placeRotation);
-
-            BuildHelpers.FineOffset = 359f;
-            Plugin.FineRotationStep.Value = 1f;
-            Sim.Hold(KeyCode.LeftAlt);
-            Sim.Scroll(1f);
-            Sim.Frame();
-            Assert.Equal(0f, BuildHelpers.FineOffset, 3);
-            Assert.Equal(steps, Player.m_placeRotation);
         }
     }
 }

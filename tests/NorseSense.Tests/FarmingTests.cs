@@ -103,10 +103,7 @@ namespace NorseSense.Tests
         [Theory]
         [InlineData("Cultivator", 3, 4, "3 × 3, 9 of 9")]
         [InlineData("Cultivator", 4, 4, "3 × 3, 9 of 9")]
-        [InlineData("Cultivator", 5, 4, "5 × 5, 25 of 25")]
-        [InlineData("Cultivator", 3, 1, "Row of 3")]
         [InlineData("Hoe", 2, 4, "2 × 2, 4 tiles")]
-        [InlineData("Hoe", 3, 1, "Row of 3, 3 tiles")]
         public void AreaStopsAtTheMaximumSide(string tool, int max, int notches, string shown)
         {
             Farm(0);

@@ -19,11 +19,13 @@ namespace NorseSense.Tests
             Sim.Frame();
         }
 
-        void Fly(KeyCode key, float seconds)
+        void Fly(KeyCode key, float seconds, KeyCode with = KeyCode.None)
         {
             Sim.Hold(key);
+            if (with != KeyCode.None) Sim.Hold(with);
             Sim.Seconds(seconds);
             Sim.Release(key);
+            if (with != KeyCode.None) Sim.Release(with);
             Sim.Seconds(0.5f);
         }
 
@@ -52,9 +54,22 @@ namespace NorseSense.Tests
             Tap(KeyCode.F10);
             Fly(KeyCode.W, 1f);
             Assert.InRange(Cam.z - behind.z, 6.5f, 8.5f);
+            // The game's Jump and Crouch buttons (Space, Left Ctrl) fly up and down; Run (Left Shift) flies 3x as fast.
+            float y = Cam.y;
+            Fly(KeyCode.Space, 0.5f);
+            Assert.InRange(Cam.y - y, 3f, 4.5f);
+            y = Cam.y;
+            Fly(KeyCode.LeftControl, 0.5f);
+            Assert.InRange(y - Cam.y, 3f, 4.5f);
+            float x = Cam.x;
+            Fly(KeyCode.D, 0.5f);
+            float walked = Cam.x - x;
+            x = Cam.x;
+            Fly(KeyCode.A, 0.5f, KeyCode.LeftShift);
+            Assert.InRange((x - Cam.x) / walked, 2.5f, 3.2f);
             Assert.Equal(Vector3.zero, Player.transform.position);
             string box = Sim.DrawnText();
-            Assert.Contains("Freecam\n" + Mathf.RoundToInt(Freecam.DistanceFromPlayer(Player)) + " m from you", box);
+            Assert.Contains("Freecam\n" + Mathf.RoundToInt(Vector3.Distance(Cam, Player.GetCenterPoint())) + " m from you", box);
             Assert.Contains("W A S D\nMove", box);
             Assert.Contains("F10\nExit", box);
 

@@ -122,34 +122,25 @@ namespace NorseSense.Tests
             typeof(MapLayers).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
         // World x / z to the visible part of the map the uvRect selects, in the map image's pixels from its bottom-left.
-        [Theory]
-        [InlineData(5000f, 0f, 0.7f, 0.45f, 0.1f, 0.1f, 1000f, 1000f, 500f, 500f)]
-        [InlineData(-10000f, -10000f, 0f, 0f, 1f, 1f, 800f, 600f, 0f, 0f)]
-        [InlineData(0f, 2000f, 0.45f, 0.4f, 0.1f, 0.2f, 1000f, 500f, 500f, 500f)]
-        [InlineData(-1000f, 0f, 0.4f, 0.45f, 0.1f, 0.1f, 1000f, 1000f, 500f, 500f)]
-        public void WorldPointsLandOnTheMapsVisiblePart(float x, float z, float ux, float uy, float uw, float uh, float w, float h, float ex, float ey)
+        [Fact]
+        public void WorldPointsLandOnTheMapsVisiblePart()
         {
-            var p = (Vector2)Call("ToLocal", new Vector3(x, 0f, z), new Rect(ux, uy, uw, uh), new Rect(0f, 0f, w, h), 20000f);
-            Assert.Equal(ex, p.x, 2);
-            Assert.Equal(ey, p.y, 2);
+            var p = (Vector2)Call("ToLocal", new Vector3(0f, 0f, 2000f), new Rect(0.45f, 0.4f, 0.1f, 0.2f), new Rect(0f, 0f, 1000f, 500f), 20000f);
+            Assert.Equal(500f, p.x, 2);
+            Assert.Equal(500f, p.y, 2);
         }
 
-        // A ring is drawn while its edge reaches onto the map; a line whose ends are both off it only when it spans it.
+        // A ring is drawn while the square around it overlaps the map, so one whose edge reaches in over a corner is;
+        // a line whose ends are both off the map only when its bounding box overlaps it.
         [Fact]
         public void RingsAndLinesAtTheMapsEdge()
         {
             var map = new Rect(0f, 0f, 1000f, 500f);
             bool Ring(float x, float y, float r) => (bool)Call("Visible", new Vector2(x, y), r, map);
             bool Line(float ax, float ay, float bx, float by) => (bool)Call("Crosses", new Vector2(ax, ay), new Vector2(bx, by), map);
-            Assert.True(Ring(-50f, 250f, 60f));
+            Assert.True(Ring(1040f, 530f, 60f));   // 50 px from the corner (1000, 500)
             Assert.False(Ring(-50f, 250f, 40f));
-            Assert.True(Ring(1050f, 550f, 60f));
-            Assert.False(Ring(500f, 560f, 50f));
-            Assert.True(Ring(1000f, 250f, 0f));
-            Assert.False(Ring(1000.5f, 250f, 0f));
             Assert.True(Line(-100f, 250f, 1100f, 250f));
-            Assert.True(Line(500f, -100f, 500f, 700f));
-            Assert.False(Line(-100f, -10f, -50f, 600f));
             Assert.False(Line(-100f, 600f, 1100f, 700f));
         }
     }

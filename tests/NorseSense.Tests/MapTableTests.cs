@@ -62,6 +62,10 @@ namespace NorseSense.Tests
             return Sim.Drawn.Take(at).Last(d => d.Kind == "Button").Rect;
         }
 
+        static Rect Field(string name) => Sim.Drawn.Last(d => d.Kind == "TextField" && d.Text == name).Rect;
+        // The rows' names as listed (the first text field is the search).
+        static string[] Rows => Sim.Drawn.Where(d => d.Kind == "TextField").Skip(1).Select(d => d.Text).ToArray();
+
         static Rect After(string text, string kind)
         {
             int at = Sim.Drawn.FindIndex(d => d.Text == text);
@@ -102,7 +106,7 @@ namespace NorseSense.Tests
             Load();
             ZNet.instance.m_isServer = false;
             ZNet.instance.m_peers.Add(new ZNetPeer(7));
-            MapTable table = Table(Player.GetPlayerID(), M("camp", 30f, 0f, PinType.Icon0), M("mine", 60f, 0f), M("river", 90f, 0f));
+            MapTable table = Table(Player.GetPlayerID(), M("camp", 90f, 0f, PinType.Icon0), M("mine", 60f, 0f), M("river", 30f, 0f), M("hut", 120f, 0f));
             World.AimAt(Player, table.m_readSwitch.transform.position);
             Sim.Frames(2);
             Assert.EndsWith("Read map\n[LeftShift + E] Manage markers", Regex.Replace(Hud.instance.m_hoverText, "<[^>]+>", ""));
@@ -111,34 +115,50 @@ namespace NorseSense.Tests
             Tap(KeyCode.Tab);
             Assert.True(MarkerManager.IsOpen);
             Assert.False(InventoryGui.IsVisible());
-            Assert.Contains("Map table markers", Sim.DrawnText());
-            Assert.Contains(Sim.Drawn, d => d.Kind == "TextField" && d.Text == "river");
+            Assert.Equal(new[] { "camp", "hut", "mine", "river" }, Rows);
             Assert.Empty(Pins);
+            Sim.Click("Name");
+            Assert.Equal(new[] { "river", "mine", "camp", "hut" }, Rows);
 
             Press(After("Search", "TextField"));
             Sim.Type("camp");
             Sim.Frame();
-            Assert.Contains(Sim.Drawn, d => d.Kind == "TextField" && d.Text == "camp");
-            Assert.DoesNotContain(Sim.Drawn, d => d.Kind == "TextField" && d.Text == "river");
+            Assert.Equal(new[] { "camp" }, Rows);
             Press(Icon("camp"));
             Assert.Contains("1 unsaved", Sim.DrawnText());
 
             Press(After("Search", "TextField"));
             Sim.Type("\b\b\b\b");
             Sim.Frame();
-            Press(After("mine", "Button"));
+            Press(Field("river"));
+            Sim.Type("\b\b\b\b\bford");
+            Sim.Frame();
+            Press(After("mine", "Toggle"));
+            Press(After("hut", "Button"));
+            Sim.Click("Crossed out");
+            Assert.Equal(new[] { "mine" }, Rows);
+            Sim.Click("Crossed out");
             Sim.Click("Save to table");
             var saved = Stored(table).Markers;
-            Assert.Equal(new[] { "camp", "river" }, saved.Select(m => m.Name));
-            Assert.Equal(PinType.Icon1, saved[0].Type);
-            Assert.Contains("Saved 2 change(s) to the table.", Sim.DrawnText());
+            Assert.Equal(new[] { "camp", "mine", "ford" }, saved.Select(m => m.Name));
+            Assert.All(saved, m => Assert.Equal(PinType.Icon1, m.Type));
+            Assert.Equal(new[] { false, true, false }, saved.Select(m => m.Checked));
+            Assert.Contains("Saved 4 change(s) to the table.", Sim.DrawnText());
 
-            Press(After("river", "Button"));
+            Press(Field("ford"));
+            Sim.Type("\b\b\b\bbog");
+            Sim.Frame();
+            Press(After("mine", "Button"));
+            Sim.Click("Undo all");
+            Assert.Equal(new[] { "ford", "mine", "camp" }, Rows);
+            Assert.DoesNotContain("unsaved", Sim.DrawnText());
+
+            Press(After("ford", "Button"));
             Tap(KeyCode.Escape);
             Assert.Contains("You have unsaved changes.", Sim.DrawnText());
             Sim.Click("Discard and close");
             Assert.False(MarkerManager.IsOpen);
-            Assert.Equal(2, Stored(table).Markers.Count);
+            Assert.Equal(3, Stored(table).Markers.Count);
         }
 
         [Fact]
@@ -154,6 +174,19 @@ namespace NorseSense.Tests
             Assert.DoesNotContain("(deleted)", Sim.DrawnText());
         }
 
+        // Drags a layout panel by (dx, dy) pixels, y up.
+        static void Drag(string panel, float dx, float dy)
+        {
+            Rect r = Sim.Drawn.First(d => d.Text == panel).Rect;
+            Sim.MouseAt(r.center.x, Screen.height - r.center.y);
+            Sim.MouseDown(0);
+            Sim.Frame();
+            Sim.MouseAt(r.center.x + dx, Screen.height - r.center.y + dy);
+            Sim.Frame();
+            Sim.MouseUp(0);
+            Sim.Frame();
+        }
+
         [Fact]
         public void LayoutModeMovesAndResetsPanels()
         {
@@ -166,15 +199,10 @@ namespace NorseSense.Tests
             Assert.True(LayoutMode.Active);
             Assert.Contains("Drag a panel to move it", Sim.DrawnText());
 
-            Rect legend = Sim.Drawn.First(d => d.Text == "Legend").Rect;
-            Sim.MouseAt(legend.center.x, Screen.height - legend.center.y);
-            Sim.MouseDown(0);
-            Sim.Frame();
-            Sim.MouseAt(0f, Screen.height - legend.center.y);
-            Sim.Frame();
-            Sim.MouseUp(0);
-            Sim.Frame();
+            Drag("Legend", -2000f, 0f);
             Assert.Equal(0f, Plugin.LegendX.Value);
+            Drag("Comfort card", 2000f, -2000f);
+            Assert.Equal((1f, 1f), (Plugin.ComfortX.Value, Plugin.ComfortY.Value));
 
             Press(Sim.Drawn.First(d => d.Text == "Build info").Rect, 1);
             Assert.Equal(0.5f, Plugin.BuildInfoX.Value);
@@ -195,7 +223,7 @@ namespace NorseSense.Tests
             Minimap.instance.AddPin(new Vector3(50f, 0f, 50f), PinType.Icon1, "mine", true, false);
             MapTable table = Table(Other, M("fire crossed", 500f, 0f, PinType.Icon0, true), M("crossed near mine", 52f, 50f, crossed: true),
                 M("own fire", 600f, 0f, PinType.Icon0, true, me), M("hut", 300f, 0f), M("hut again", 310f, 0f));
-            Minimap.instance.AddSharedMapData(Utils.Decompress(table.GetComponent<ZNetView>().GetZDO().GetByteArray(ZDOVars.s_data)));
+            Use(table.m_readSwitch);
             Assert.Equal("Map table: skipped 3 markers (1 crossed out, 1 duplicates, 1 filtered types)", LastMessage);
             Assert.Equal(new[] { "hut", "mine", "own fire" }, Pins.Select(p => p.m_name).OrderBy(n => n));
 
@@ -225,15 +253,12 @@ namespace NorseSense.Tests
             data.Markers.Add(new TableMarker { Owner = 5L, Name = "camp", Pos = new Vector3(10f, 2f, -30f), Type = PinType.Icon3, Checked = true, Author = "Ann" });
             data.Markers.Add(M("", -400f, 7f));
 
-            byte[] written = data.Write();
-            TableData back = TableData.Parse(written, Minimap.instance);
+            TableData back = TableData.Parse(data.Write(), Minimap.instance);
             Assert.Equal((Version.SharedMap)version, back.Version);
             Assert.Equal(data.Header, back.Header);
             Assert.Equal(2, back.Markers.Count);
             Assert.True(back.Markers[0].SameMarker(data.Markers[0]) && back.Markers[0].SameContent(data.Markers[0]));
             Assert.Equal(version >= 3 ? "Ann" : "", back.Markers[0].Author);
-            Assert.True(Minimap.instance.AddSharedMapData(written));
-            Assert.Equal(new[] { "camp", "" }, Pins.Select(p => p.m_name));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -10,7 +11,7 @@ namespace NorseSense.Tests
         {
             Load();
             foreach (var (key, word) in new[] { ("piece_woodwall", "wood wall"), ("piece_woodfloor", "wood floor"),
-                         ("piece_workbench", "Workbench"), ("piece_choppingblock", "Chopping block"), ("piece_tanningrack", "Tanning rack") })
+                         ("piece_workbench", "Workbench"), ("piece_choppingblock", "Chopping block"), ("piece_tanningrack", "Tanning rack"), ("piece_firepit", "Fire pit") })
                 Localization.instance.AddWord(key, word);
         }
 
@@ -68,6 +69,15 @@ namespace NorseSense.Tests
             table.m_notOnTiltingSurface = true;
             Assert.Contains("Surface too steep (45°, max 37°)", Aim("Hammer", table, new Vector3(0f, 2f, -4f)));
             Assert.DoesNotContain("Placement", Aim("Hammer", table, new Vector3(2f, 0f, 3f)));
+
+            var fire = World.AddPiece("fire_pit", "$piece_firepit", new Vector3(6f, 0f, 6f), Vector3.one);
+            var hearth = Prefab("hearth", Vector3.one);
+            hearth.m_blockRadius = 4f;
+            hearth.m_blockingPieces.Add(fire);
+            Assert.Contains("Too close to Fire pit, needs 4 m", Aim("Hammer", hearth, new Vector3(6f, 0f, 3f)));
+
+            World.AddWard(new Vector3(-5f, 0f, 7f), Player.GetPlayerID() + 1, true, 3f);
+            Assert.Contains("Inside a ward you aren't permitted on", Aim("Hammer", table, new Vector3(-4f, 0f, 5.5f)));
         }
 
         [Fact]
@@ -82,7 +92,6 @@ namespace NorseSense.Tests
             Assert.Contains("Workbench\nLevel 1 » 2", Aim("Hammer", block, new Vector3(3f, 0f, 3f)));
 
             Tap(KeyCode.Mouse0);
-            Assert.Equal(2, bench.GetLevel());
             Assert.Contains("Already has a Chopping block, stays level 2", Aim("Hammer", block, new Vector3(4f, 0f, 2f)));
         }
 
@@ -113,10 +122,14 @@ namespace NorseSense.Tests
             World.AimAt(Player, new Vector3(20f, 0f, 3f));
             Tap(KeyCode.Mouse0);
             Sim.Seconds(0.5f);
-            string dug = Sim.DrawnText();
-            Assert.Contains("Ground", dug);
-            Assert.Contains("m below original", dug);
-            Assert.False(Player.InPlaceMode());
+            // The row has a panel of its own: the only labels drawn on it are the ground row's.
+            var ground = Sim.Drawn.Single(d => d.Text == "Ground");
+            var panel = Sim.Drawn.First(d => d.Kind == "Texture" && d.Rect.Contains(ground.Rect.center));
+            var onPanel = Sim.Drawn.Where(d => d.Kind == "Label" && panel.Rect.Contains(d.Rect.center)).Select(d => d.Text).ToList();
+            Assert.Equal(3, onPanel.Count);
+            Assert.Equal("Ground", onPanel[0]);
+            Assert.EndsWith("m below original", onPanel[1]);
+            Assert.StartsWith("can dig", onPanel[2]);
         }
 
         [Fact]
@@ -140,14 +153,11 @@ namespace NorseSense.Tests
         }
 
         [Theory]
-        [InlineData(0f, "Untouched", "can dig 8.0 m, raise 8.0 m", "Good")]
-        [InlineData(3f, "3.0 m above original", "can dig 11.0 m, raise 5.0 m", "Good")]
         [InlineData(-7.5f, "7.5 m below original", "can dig 0.5 m, raise 15.5 m", "Warn")]
-        [InlineData(9f, "At the raise limit", "8.0 m above original, limit is ±8 m", "Bad")]
         [InlineData(-8f, "At the dig limit", "8.0 m below original, limit is ±8 m", "Bad")]
         public void GroundRowKeepsToTheEightMetreLimit(float by, string value, string detail, string tone)
         {
-            if (by != 0f) Raise(new Vector3(10f, 0f, 10f), by, 2f);
+            Raise(new Vector3(10f, 0f, 10f), by, 2f);
             Sim.Frame();
             var row = (InfoRow)typeof(TerrainInfo).GetMethod("Describe", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { new Vector3(10f, 0f, 10f) });

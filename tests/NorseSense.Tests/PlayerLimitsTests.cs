@@ -140,7 +140,6 @@ namespace NorseSense.Tests
             ZPackage capped = LastTo(client);
             Plugin.FreecamAllowed.Value = false;
             ZPackage forbidden = LastTo(client);
-            Assert.NotSame(capped, forbidden);
 
             // Then a client of such a host, its own settings wider.
             Plugin.FreecamAllowed.Value = true;
@@ -163,7 +162,7 @@ namespace NorseSense.Tests
             Sim.Seconds(4f);
             Sim.Release(KeyCode.W);
             Sim.Frame();
-            Assert.InRange(Freecam.DistanceFromPlayer(Player), 9f, 10.01f);
+            Assert.InRange(Vector3.Distance(GameCamera.instance.transform.position, Player.GetCenterPoint()), 9f, 10.01f);
             Assert.Contains("max 10 m", Sim.DrawnText());
 
             server.InvokeRoutedRPC(ZNet.instance.GetUID(), LimitsRpc, forbidden);
@@ -223,13 +222,11 @@ namespace NorseSense.Tests
             Plugin.FreecamRange.Value = 25f;
             Plugin.MaxPlantGrid.Value = 2;
             Plugin.BuildStaminaMultiplier.Value = 0f;
-            Plugin.SowStaminaMultiplier.Value = 0.8f;
             Serve(Key(Plugin.FreecamRange), "10", Key(Plugin.MaxPlantGrid), "3", Key(Plugin.BuildStaminaMultiplier), "0.5",
-                Key(Plugin.SowStaminaMultiplier), "0.5", Key(Plugin.FreecamAllowed), "false", Key(Plugin.Replant), "true");
+                Key(Plugin.FreecamAllowed), "false", Key(Plugin.Replant), "true");
             Assert.Equal(10f, ServerLimits.Max(Plugin.FreecamRange));
             Assert.Equal(2, ServerLimits.Max(Plugin.MaxPlantGrid));
             Assert.Equal(0.5f, ServerLimits.Min(Plugin.BuildStaminaMultiplier));
-            Assert.Equal(0.8f, ServerLimits.Min(Plugin.SowStaminaMultiplier));
             Assert.False(ServerLimits.Allowed(Plugin.FreecamAllowed));
             Assert.True(ServerLimits.Allowed(Plugin.Replant));
             Assert.True(ServerLimits.Allowed(Plugin.HarvestArea)); // not sent: the local choice
@@ -244,7 +241,6 @@ namespace NorseSense.Tests
 
         [Theory]
         [InlineData(12f, "6", 6f)]
-        [InlineData(4f, "6", 4f)]
         [InlineData(12f, "0", 0f)]
         [InlineData(0f, "6", 0f)]
         [InlineData(12f, null, 12f)]

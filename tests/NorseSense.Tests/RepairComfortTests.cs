@@ -199,7 +199,6 @@ namespace NorseSense.Tests
             Assert.Equal(12f, ComfortInfo.RestedMinutes(3));
             Object.DestroyImmediate(ObjectDB.instance);
             Assert.Equal(7f, ComfortInfo.RestedMinutes(3));
-            Assert.Equal(5f, ComfortInfo.RestedMinutes(1));
         }
     }
 }

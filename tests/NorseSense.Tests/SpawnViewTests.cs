@@ -98,8 +98,10 @@ namespace NorseSense.Tests
             Assert.Contains("Safe once placed", Sim.DrawnText());
             Assert.Single(Lines("GhostRing"));
             Color ghostCell = CellAt(mesh, new Vector3(10f, 0f, 5f));
-            Assert.NotEqual(SpawnRules.ExposedColor, ghostCell);
-            Assert.Equal(SpawnRules.PreviewColor.g, ghostCell.g);
+            // The preview colour, its alpha pulsing between 0.2 and 1 times the preview's.
+            Color preview = SpawnRules.PreviewColor;
+            Assert.Equal(new[] { preview.r, preview.g, preview.b }, new[] { ghostCell.r, ghostCell.g, ghostCell.b });
+            Assert.InRange(ghostCell.a, SpawnRules.PreviewColor.a * 0.2f - 1e-4f, SpawnRules.PreviewColor.a + 1e-4f);
 
             // Two fires by the player make three base pieces: raids can come.
             World.AddFire(new Vector3(2f, 0f, -3f), 5f);
