@@ -204,12 +204,12 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    // The inventory key opens and closes it (not while another text or menu takes the keys).
+    // The inventory key opens and closes it (not while chat, the console or the menu takes the keys).
     void Update()
     {
         if (!ZInput.GetButtonDown("Inventory")) return;
         if (m_visible) Hide();
-        else if (!(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !TextInput.IsVisible() && !Menu.IsVisible()) Show();
+        else if (!(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !Menu.IsVisible()) Show();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
