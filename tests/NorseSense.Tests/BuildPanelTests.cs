@@ -100,6 +100,13 @@ namespace NorseSense.Tests
             Sim.Frames(2);
             Assert.Equal(27.5f, ghost.transform.eulerAngles.y, 2);
 
+            // Copying a placed floor (middle button) takes its yaw; the fine offset goes.
+            World.AddPiece("wood_floor", "$piece_woodfloor", new Vector3(2f, 0f, 3f), new Vector3(2f, 0.2f, 2f), 45f);
+            Aim(new Vector3(2f, 0.2f, 3f));
+            Tap(KeyCode.Mouse2);
+            Sim.Frame();
+            Assert.Equal(45f, Player.m_placementGhost.transform.eulerAngles.y, 2);
+
             World.AddPiece("wall", "$piece_wall", new Vector3(0f, 0f, 4f), new Vector3(2f, 2f, 0.2f), 50f);
             Aim(new Vector3(0f, 1f, 4f));
             Sim.Hold(KeyCode.LeftAlt);
