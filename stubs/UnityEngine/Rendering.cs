@@ -235,6 +235,7 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
+        // Sprite.Create never packs into an atlas, so no sprite here is packed or turned.
         public bool packed => false;
         public SpritePackingRotation packingRotation => SpritePackingRotation.None;
         // Pivot is given normalized, kept in pixels as the engine reports it.
