@@ -161,7 +161,7 @@ namespace NorseSense
             foreach (Entry entry in _entries)
                 skipped += entry.Skipped.Count;
             string footer = !_inShelter
-                ? (_shelterReason != null
+                ? (ShelterInfo.Summary != null
                     ? char.ToUpper(ShelterInfo.Summary[0]) + ShelterInfo.Summary.Substring(1)
                     : null)
                 : skipped > 0

@@ -61,6 +61,7 @@ internal static class ShelterInfo
         var heading = Quaternion.Euler(0, -(GameCamera.instance != null ? GameCamera.instance.transform.eulerAngles.y : 0), 0);
 
         Open.Clear();
+        Summary = null;
 
         var hits = 0;
         foreach (var ray in Rays)

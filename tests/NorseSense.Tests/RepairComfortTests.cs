@@ -139,6 +139,13 @@ namespace NorseSense.Tests
             World.AddPiece("roof", "$piece_roof", new Vector3(40, 3, 0), new Vector3(4, 0.2f, 4));
             World.AddPiece("wall", "$piece_wall", new Vector3(38, 0, 0), new Vector3(0.2f, 3, 5));
             var outside = World.AddChair(new Vector3(40, 0, 0));
+            // A gazebo: a roof on thin pillars round the seat (none on the side the player comes from), which block the
+            // plugin's level rays but not the game's.
+            var gazebo = new Vector3(0, 0, 40);
+            World.AddPiece("roof", "$piece_roof", gazebo + new Vector3(0, 3, 0), new Vector3(4, 0.2f, 4));
+            for (int i = 0; i < 8; i++)
+                if (i != 4) World.AddPiece("pillar", "$piece_pillar", gazebo + Quaternion.Euler(0, i * 45, 0) * Vector3.forward * 1.5f, new Vector3(0.2f, 3, 0.2f));
+            var open = World.AddChair(gazebo);
             Load();
 
             SitOn(chair);
@@ -158,6 +165,13 @@ namespace NorseSense.Tests
             Assert.Contains("Comfort 1", text);
             Assert.Contains("not sheltered", text);
             Assert.Contains("Open on 5 sides", text);
+
+            // The game finds no shelter there, the plugin's rays do: the card gives no reason, and not the last one.
+            Tap(KeyCode.W);
+            SitOn(open);
+            text = Shown();
+            Assert.Contains("not sheltered", text);
+            Assert.DoesNotContain("Open", text);
         }
 
         [Fact]
