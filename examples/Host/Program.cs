@@ -1,4 +1,4 @@
-// The host's part: load the plugin as the loader does into a small world, run frames and press a few keys.
+// The host's part: load the plugin as the loader does, then a small world; run frames and press a few keys.
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -9,8 +9,9 @@ if (Directory.Exists(configDir)) Directory.Delete(configDir, true);
 Directory.CreateDirectory(configDir);
 Paths.ConfigPath = configDir;
 
-World.Create();
+// The loader loads plugins when the game starts, before any world.
 Chainloader.Load(typeof(NorseSense.Plugin));
+World.Create();
 Sim.Seconds(7f);
 System.Console.WriteLine("Messages:");
 foreach (string message in MessageHud.instance.m_messages) System.Console.WriteLine("  " + message);

@@ -333,7 +333,9 @@ public partial class MapTable : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid() || Minimap.instance == null) return false;
         if (!PrivateArea.CheckAccess(transform.position, 0f, true, false)) return false;
         byte[] old = m_nview.GetZDO().GetByteArray(ZDOVars.s_data);
-        byte[] data = Minimap.instance.GetSharedMapData(old != null ? Utils.Decompress(old) : null);
+        byte[] table = old != null ? Utils.Decompress(old) : null;
+        if (table != null) Minimap.instance.AddSharedMapData(table); // the table's markers join the player's map first
+        byte[] data = Minimap.instance.GetSharedMapData(table);
         m_nview.InvokeRPC("MapData", new ZPackage(Utils.Compress(data)));
         return true;
     }

@@ -379,6 +379,15 @@ public static partial class World
         return go.GetComponent<Piece>();
     }
 
+    // The scene's prefab of that name with the component, made the first time (the game's scene holds every prefab).
+    static T ScenePrefab<T>(string prefabName, string name, Vector3 size) where T : Component
+    {
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabName) : null;
+        if (prefab == null) prefab = PiecePrefab(prefabName, name, size).gameObject;
+        T found = prefab.GetComponent<T>();
+        return found != null ? found : prefab.AddComponent<T>();
+    }
+
     // A player base area (trigger sphere) as a child of the object.
     public static EffectArea AddArea(GameObject parent, float radius, EffectArea.Type type = EffectArea.Type.PlayerBase)
     {
@@ -404,6 +413,7 @@ public static partial class World
         roofCheck.transform.localPosition = new Vector3(0f, 1.2f, 0f);
         station.m_roofCheckPoint = roofCheck.transform;
         AddArea(go, 20f);
+        ScenePrefab<CraftingStation>(prefabName, name, new Vector3(2f, 1f, 1f)).m_rangeBuild = rangeBuild;
         return station;
     }
 
@@ -424,6 +434,7 @@ public static partial class World
         PrivateArea ward = go.AddComponent<PrivateArea>();
         ward.m_radius = radius;
         ward.SetEnabled(enabled);
+        ScenePrefab<PrivateArea>("guard_stone", "$piece_guardstone", new Vector3(0.5f, 2f, 0.5f)).m_radius = radius;
         return ward;
     }
 

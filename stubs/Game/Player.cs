@@ -99,7 +99,7 @@ public partial class Player : Humanoid
     public float GetStamina() => m_stamina;
     public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
+    public bool HaveStamina(float amount = 0f) => m_stamina > amount;
 
     public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);

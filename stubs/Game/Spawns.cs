@@ -20,9 +20,6 @@ public partial class SpawnSystem : MonoBehaviour
         public bool m_inForest = true, m_outsideForest = true;
         public bool m_inLava, m_outsideLava = true;
         public float m_minOceanDepth, m_maxOceanDepth;
-        public int m_maxSpawned = 1;
-        public float m_spawnInterval = 60f;
-        public float m_spawnChance = 100f;
     }
 
     public const float PlayerNoSpawnRadius = 40f;
@@ -156,12 +153,10 @@ public partial class SpawnArea : MonoBehaviour
 {
     public float m_triggerDistance = 60f;
     public float m_spawnRadius = 2f;
-    public List<GameObject> m_prefabs = new List<GameObject>();
 }
 
 public partial class CreatureSpawner : MonoBehaviour
 {
-    public GameObject m_creaturePrefab;
     public bool m_spawnInPlayerBase;
 }
 

@@ -14,13 +14,11 @@ namespace NorseSense.Tests
         static readonly Vector3 Bench = new Vector3(0f, 0f, -40f), Home1 = new Vector3(-30f, 0f, -30f), Home2 = new Vector3(30f, 0f, 30f);
         static readonly Vector3 Lone = new Vector3(40f, 0f, -60f);
 
-        // The scene's ward and workbench prefabs; an enabled ward of the player's, one of another player, one switched off,
+        // An enabled ward of the player's, one of another player, one switched off,
         // a workbench (build range 20), two portals "home" (paired by the server) and one "mine".
         void BuildWorld()
         {
             Load();
-            World.PiecePrefab("guard_stone", "$piece_guardstone", Vector3.one).gameObject.AddComponent<PrivateArea>();
-            World.PiecePrefab("piece_workbench", "$piece_workbench", Vector3.one).gameObject.AddComponent<CraftingStation>();
             long me = Player.GetPlayerID();
             World.AddWard(Mine, me, true);
             World.AddWard(Theirs, me + 1, true);

@@ -92,12 +92,15 @@ namespace NorseSense.Tests
             Assert.EndsWith(", updated 1", LastMessage);
             Assert.Equal(new[] { "ford", "mine", "mine shaft" }, Pins.Select(p => p.m_name).OrderBy(n => n));
 
+            // The write first takes the table's markers into the player's map, crossed-out ones too, with no summary.
+            string before = LastMessage;
             Use(table.m_writeSwitch);
             var names = Stored(table).Markers.Select(m => m.Name).ToList();
             Assert.Equal(7, names.Count);
             Assert.Contains("mine", names);
             Assert.Contains("camp", names);
-            Assert.Equal(3, Pins.Count);
+            Assert.Equal(new[] { "camp", "done", "ford", "mine", "mine shaft", "near mine", "old" }, Pins.Select(p => p.m_name).OrderBy(n => n));
+            Assert.Equal(before, LastMessage);
         }
 
         [Fact]
