@@ -53,6 +53,7 @@ public partial class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
 }
 
 // A square grid of ground heights centred on its transform, with a biome and marks (cultivated, lava, forest) per vertex.

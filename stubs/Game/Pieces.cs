@@ -388,10 +388,10 @@ public static partial class World
         return found != null ? found : prefab.AddComponent<T>();
     }
 
-    // A player base area (trigger sphere) as a child of the object.
+    // A player base area (trigger sphere on the triggers' layer) as a child of the object.
     public static EffectArea AddArea(GameObject parent, float radius, EffectArea.Type type = EffectArea.Type.PlayerBase)
     {
-        GameObject go = new GameObject("PlayerBase");
+        GameObject go = new GameObject("PlayerBase") { layer = LayerMask.NameToLayer("character_trigger") };
         go.transform.SetParent(parent.transform, false);
         SphereCollider sphere = go.AddComponent<SphereCollider>();
         sphere.radius = radius;

@@ -61,6 +61,16 @@ public partial class Player
         normal = hit.normal;
         piece = hit.collider.GetComponentInParent<Piece>();
         heightmap = hit.collider.GetComponent<Heightmap>();
+        // Asked for water, a hit under a water volume's surface is that surface.
+        WaterVolume volume = null;
+        if (water && Floating.IsUnderWater(point, ref volume) && volume != null)
+        {
+            point.y = volume.GetWaterSurface(point);
+            normal = Vector3.up;
+            piece = null;
+            heightmap = null;
+            waterSurface = volume.GetComponent<Collider>();
+        }
         return true;
     }
 
@@ -102,7 +112,7 @@ public partial class Player
         if (selected == null) { m_placementStatus = PlacementStatus.Invalid; return; }
         if (m_placementGhost == null) m_placementGhost = MakeGhost(selected);
         Piece ghostPiece = m_placementGhost.GetComponent<Piece>();
-        if (!PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap heightmap, out Collider water, selected.m_waterPiece))
+        if (!PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap heightmap, out Collider water, selected.m_waterPiece || selected.m_noInWater))
         {
             m_placementGhost.SetActive(false);
             m_placementStatus = PlacementStatus.NoRayHits;
@@ -122,7 +132,7 @@ public partial class Player
         if (ghostPiece != null) ghostPiece.SetInvalidPlacementHeightlight(m_placementStatus != PlacementStatus.Valid);
     }
 
-    // A copy of the piece that the rays pass through.
+    // A copy of the piece that the rays pass through, its areas' triggers off.
     GameObject MakeGhost(Piece prefab)
     {
         GameObject ghost = Object.Instantiate(prefab.gameObject);
@@ -130,6 +140,7 @@ public partial class Player
         int layer = LayerMask.NameToLayer("ghost");
         if (layer < 0) layer = 31;
         foreach (Transform t in ghost.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = layer;
+        foreach (Collider c in ghost.GetComponentsInChildren<Collider>(true)) if (c.isTrigger) c.enabled = false;
         ghost.SetActive(true);
         return ghost;
     }

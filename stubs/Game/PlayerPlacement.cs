@@ -24,6 +24,8 @@ public partial class Player
         if (piece.m_onlyInBiome != Heightmap.Biome.None && WorldGenerator.instance != null
             && (WorldGenerator.instance.GetBiome(point) & piece.m_onlyInBiome) == 0)
             return PlacementStatus.WrongBiome;
+        Plant plant = ghost.GetComponent<Plant>();
+        if (plant != null && plant.m_needCultivatedGround && (heightmap == null || !heightmap.IsCultivated(point))) return PlacementStatus.NeedCultivated;
 
         // The piece's own restrictions at the hit, then overlaps.
         WearNTear under = onPiece != null ? onPiece.GetComponent<WearNTear>() : null;
@@ -53,7 +55,7 @@ public partial class Player
         Collider[] near = Physics.OverlapSphere(ghost.transform.position, 10f, m_placeRayMask);
         foreach (Collider own in ghost.GetComponentsInChildren<Collider>())
             foreach (Collider other in near)
-                if (!other.isTrigger && Physics.ComputePenetration(own, own.transform.position, own.transform.rotation, other, other.transform.position,
+                if (own.enabled && !other.isTrigger && Physics.ComputePenetration(own, own.transform.position, own.transform.rotation, other, other.transform.position,
                         other.transform.rotation, out _, out float depth) && depth > 0.05f) return true;
         return false;
     }

@@ -9,7 +9,7 @@ namespace UnityEngine
     public partial struct LayerMask
     {
         // Fixed layer table: index = layer number.
-        static readonly string[] Names = { "Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle", "ghost" };
+        static readonly string[] Names = { "Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle", "ghost", "character_trigger" };
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
         public static int GetMask(params string[] layerNames)
         {

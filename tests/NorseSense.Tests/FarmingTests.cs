@@ -58,6 +58,8 @@ namespace NorseSense.Tests
         public void CtrlScrollPlantsAGridOfSeedsEachChargedLikeOne()
         {
             Farm(10);
+            // A fire's base area reaches over the grid and hinders nothing.
+            World.AddFire(new Vector3(4f, 0f, 4f), 5f);
             Out("Cultivator", new Vector3(0f, 0f, 4f), notches: 3);
             Assert.Contains("3 × 3, 9 of 9 can grow", Sim.DrawnText());
             Assert.Equal(8, Rings("AreaCell").Count);
@@ -177,6 +179,15 @@ namespace NorseSense.Tests
             Sim.Frames(20);
             Assert.Contains("Carrot will grow here", Sim.DrawnText());
             Assert.Equal(Ui.GoodColor.r, Rings("PlantGhostRing").Single().startColor.r, 2);
+
+            // Untilled ground: the ghost is red and a click plants nothing.
+            Heightmap.FindHeightmap(Vector3.zero).SetMark(new Vector3(-3f, 0f, 3f), 1.5f, Heightmap.Mark.Cultivated, false);
+            World.AimAt(Player, new Vector3(-3f, 0f, 3f));
+            Sim.Frames(20);
+            Assert.Contains("ground isn't cultivated", Sim.DrawnText());
+            Assert.Equal(Ui.BadColor.r, Rings("PlantGhostRing").Single().startColor.r, 2);
+            Click();
+            Assert.Empty(Planted());
 
             Player.PlacePiece(Seed.GetComponent<Piece>(), new Vector3(3f, 0f, 3f), Quaternion.identity, false, false);
             Sim.Frame();

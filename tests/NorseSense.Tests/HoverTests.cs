@@ -70,6 +70,10 @@ namespace NorseSense.Tests
             ObjectDB.instance.m_items.Add(ore);
             World.GiveItem(Player, "CopperOre", 20);
             Assert.EndsWith("\nCan't teleport: Copper ore x20", Hover(new Vector3(0f, 1f, 3f)));
+
+            // A world where every item may teleport.
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.TeleportAll);
+            Assert.EndsWith("\nYour items can teleport", Hover(new Vector3(0f, 1f, 3f)));
         }
 
         [Fact]

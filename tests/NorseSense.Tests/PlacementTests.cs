@@ -78,6 +78,22 @@ namespace NorseSense.Tests
 
             World.AddWard(new Vector3(-5f, 0f, 7f), Player.GetPlayerID() + 1, true, 3f);
             Assert.Contains("Inside a ward you aren't permitted on", Aim("Hammer", table, new Vector3(-4f, 0f, 5.5f)));
+
+            // A lake: its bed at -3 m, the water's surface at -1 m.
+            Heightmap.FindHeightmap(Vector3.zero).SetHeights((x, z) => x > 1f && x < 6f && z > -6f && z < -1f ? -3f : 0f);
+            var lake = new GameObject("Lake");
+            lake.transform.position = new Vector3(3.5f, -1f, -3.5f);
+            var water = lake.AddComponent<BoxCollider>();
+            water.size = new Vector3(5f, 4f, 5f);
+            water.isTrigger = true;
+            lake.AddComponent<WaterVolume>();
+            var raft = Prefab("raft", Vector3.one);
+            raft.m_waterPiece = true;
+            Assert.DoesNotContain("Placement", Aim("Hammer", raft, new Vector3(3.5f, -3f, -3.5f)));
+            Assert.Equal(-1f, Player.m_placementGhost.transform.position.y, 3);
+            var chest = Prefab("chest", Vector3.one);
+            chest.m_noInWater = true;
+            Assert.Contains("Can't go in water", Aim("Hammer", chest, new Vector3(3.5f, -3f, -3.5f)));
         }
 
         [Fact]

@@ -94,9 +94,12 @@ namespace NorseSense.Tests
             Player.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_hammer").m_shared.m_buildPieces.m_pieces.Add(prefab.gameObject);
             World.Equip(Player, "Hammer");
             World.AimAt(Player, new Vector3(5f, 0f, 0f));
-            Sim.Frames(10);
+            Sim.Seconds(1.6f);
             Assert.Contains("Safe once placed", Sim.DrawnText());
             Assert.Single(Lines("GhostRing"));
+            // The ghost's own area isn't built base: the outline is still the workbench's alone.
+            Assert.All(Lines("BaseOutline").SelectMany(l => Enumerable.Range(0, l.positionCount).Select(l.GetPosition)),
+                p => Assert.InRange(Utils.DistanceXZ(p, Bench), 19.9f, 20.1f));
             Color ghostCell = CellAt(mesh, new Vector3(10f, 0f, 5f));
             // The preview colour, its alpha pulsing between 0.2 and 1 times the preview's.
             Color preview = SpawnRules.PreviewColor;
