@@ -241,7 +241,7 @@ namespace NorseSense
             if (Plugin.ComfortX.Value >= 0f && Plugin.ComfortY.Value >= 0f)
                 return Ui.FromFraction(Plugin.ComfortX.Value, Plugin.ComfortY.Value, w, h, sw, sh, Margin);
 
-            float rightEdge = sw - HeaderH;
+            float rightEdge = sw - Margin;
             float top = sh * 0.4f;
             Hud hud = Hud.instance;
             if (hud != null && hud.m_statusEffectListRoot != null &&

@@ -158,6 +158,9 @@ namespace NorseSense
             return string.Format("Player #{0:0000}", Math.Abs(owner) % 10000);
         }
 
+        // Ours, as OwnerName shows it: our ID or owner 0.
+        private bool Mine(Row r) => r.Original.Owner == _me || r.Original.Owner == 0;
+
         private void Update()
         {
             // The table is a piece, so it can be broken or walked away from while this is open.
@@ -215,7 +218,7 @@ namespace NorseSense
                 !_hiddenTypes.Contains(r.Edit.Type)
                 && (!_onlyDuplicates || r.Duplicate)
                 && (!_onlyCrossed || r.Edit.Checked)
-                && (!_onlyMine || r.Original.Owner == _me)
+                && (!_onlyMine || Mine(r))
                 && (search.Length == 0
                     || (r.Edit.Name ?? "").ToLowerInvariant().Contains(search)
                     || r.Owner.ToLowerInvariant().Contains(search)));
@@ -223,7 +226,7 @@ namespace NorseSense
             if (_onlyDuplicates)
             {
                 // Group members stay together, with our own marker first in each group.
-                q = q.OrderBy(r => r.Group).ThenBy(r => r.Original.Owner == _me ? 0 : 1);
+                q = q.OrderBy(r => r.Group).ThenBy(r => Mine(r) ? 0 : 1);
             }
             else
             {
@@ -286,7 +289,7 @@ namespace NorseSense
         private void ApplyToOwnMarkers(Minimap map)
         {
             List<Minimap.PinData> pins = Game.Pins(map);
-            foreach (Row row in _rows.Where(r => r.Dirty && r.Original.Owner == _me))
+            foreach (Row row in _rows.Where(r => r.Dirty && Mine(r)))
             {
                 // Our own pins have owner 0. A pin counts as the same marker when it lies within 1
                 // m of the original position.
@@ -630,7 +633,7 @@ namespace NorseSense
             {
                 // Each group keeps one marker: our own first, then a named one over an unnamed
                 // one.
-                Row keep = group.OrderBy(r => r.Original.Owner == _me ? 0 : 1).ThenBy(r => string.IsNullOrEmpty(r.Edit.Name) ? 1 : 0).First();
+                Row keep = group.OrderBy(r => Mine(r) ? 0 : 1).ThenBy(r => string.IsNullOrEmpty(r.Edit.Name) ? 1 : 0).First();
                 foreach (Row r in group)
                 {
                     if (r == keep) continue;

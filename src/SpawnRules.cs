@@ -72,11 +72,11 @@ namespace NorseSense
             {
                 // Regular rules are checked before raid rules inside InWater, so a point any
                 // ordinary monster can use reads Exposed even when a raid could also spawn there.
-                SpawnCell verdict = InWater(p, normal, biome, area, hmap, raids);
-                // In water but no spawn chances: judge it dry – the ground
+                SpawnCell? verdict = InWater(p, normal, biome, area, hmap, raids);
+                // In water but no spawn rules to read: judge it dry – the ground
                 // above is what decides
-                if (verdict != SpawnCell.Exposed)
-                    return verdict;
+                if (verdict != null)
+                    return verdict.Value;
             }
             // Steeper than the default tilt limit
             if (normal.y < MinNormalY)
@@ -87,16 +87,16 @@ namespace NorseSense
         /// <summary>
         /// Judges a point below the water level: Exposed when a regular spawn rule
         /// could place a monster there, RaidOnly when only a raid's rule could,
-        /// Water otherwise.
+        /// Water otherwise, and null when the rules can't be read.
         /// </summary>
-        private static SpawnCell InWater(Vector3 p, Vector3 normal, Heightmap.Biome biome, Heightmap.BiomeArea area,
+        private static SpawnCell? InWater(Vector3 p, Vector3 normal, Heightmap.Biome biome, Heightmap.BiomeArea area,
             Heightmap hmap, List<RandomEvent> raids)
         {
             List<SpawnSystem.SpawnData> all = CandidatesFor(biome, area);
             // With no SpawnSystem loaded there are no rules to test, so the point falls back to
             // the dry verdict.
             if (all == null)
-                return SpawnCell.Exposed;
+                return null;
             float altitude = p.y - ZoneSystem.instance.m_waterLevel;
             // -1 marks the ocean depth as not yet read. CouldSpawn fills it on first need and
             // every later rule reuses it, so GetOceanDepth runs once per point unless it returns a
@@ -125,7 +125,7 @@ namespace NorseSense
             catch (System.Exception)
             {
                 // A corner list arriving unbuilt – fall back to the dry verdict
-                return SpawnCell.Exposed;
+                return null;
             }
             // Raids carry their own m_spawn rules, so the same rule set
             // classifies them

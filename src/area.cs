@@ -35,8 +35,8 @@ internal class AreaTools : MonoBehaviour
     // Counts are columns by rows; a 1 × n shape is one line (rows), anything else is columns × rows.
     static readonly int[,] PlantShapes = { { 1, 1 }, { 1, 3 }, { 1, 5 }, { 3, 3 }, { 5, 5 } };
     /// <summary>
-    /// Every entry must also fit within the sizes that MaxShape compares against the server limit,
-    /// since that index is what gets clamped.
+    /// Sides need not grow with the index: a shape with a side over the server limit is passed
+    /// over, even below the largest that fits.
     /// </summary>
     static readonly int[,] TerrainShapes = { { 1, 1 }, { 1, 3 }, { 2, 2 }, { 3, 3 }, { 4, 4 } };
 
@@ -181,8 +181,9 @@ internal class AreaTools : MonoBehaviour
         int[,] shapes = Current == Kind.Plant ? PlantShapes : TerrainShapes;
         // The saved step is clamped here and not overwritten, so a server limit that is later
         // raised brings back the player's chosen size.
-        int max = Current == Kind.Plant ? MaxShape(PlantShapes, ServerLimits.Max(Plugin.MaxPlantGrid)) : MaxShape(TerrainShapes, ServerLimits.Max(Plugin.MaxHoeSize));
-        int shape = Mathf.Clamp(Current == Kind.Plant ? _plantShape : _terrainShape, 0, max);
+        int maxSide = Current == Kind.Plant ? ServerLimits.Max(Plugin.MaxPlantGrid) : ServerLimits.Max(Plugin.MaxHoeSize);
+        int shape = Mathf.Clamp(Current == Kind.Plant ? _plantShape : _terrainShape, 0, MaxShape(shapes, maxSide));
+        while (shape > 0 && !Fits(shapes, shape, maxSide)) shape--;
         Columns = shapes[shape, 0];
         Rows = shapes[shape, 1];
 
@@ -365,10 +366,21 @@ internal class AreaTools : MonoBehaviour
     internal static void StepSize(int direction)
     {
         if (Current == Kind.Plant)
-            _plantShape = Mathf.Clamp(_plantShape + direction, 0, MaxShape(PlantShapes, ServerLimits.Max(Plugin.MaxPlantGrid)));
+            _plantShape = Step(PlantShapes, _plantShape, direction, ServerLimits.Max(Plugin.MaxPlantGrid));
         else if (Current == Kind.Terrain)
-            _terrainShape = Mathf.Clamp(_terrainShape + direction, 0, MaxShape(TerrainShapes, ServerLimits.Max(Plugin.MaxHoeSize)));
+            _terrainShape = Step(TerrainShapes, _terrainShape, direction, ServerLimits.Max(Plugin.MaxHoeSize));
     }
+
+    // One step up or down, passing over shapes with a side over maxSide.
+    static int Step(int[,] shapes, int shape, int direction, int maxSide)
+    {
+        int max = MaxShape(shapes, maxSide);
+        shape = Mathf.Clamp(shape + direction, 0, max);
+        while (shape > 0 && shape < max && !Fits(shapes, shape, maxSide)) shape += direction;
+        return shape;
+    }
+
+    static bool Fits(int[,] shapes, int i, int maxSide) => shapes[i, 0] <= maxSide && shapes[i, 1] <= maxSide;
 
     // Index of the largest shape that fits a side no bigger than maxSide; zero when none
     // fit, which leaves a single blueprint in play.

@@ -106,6 +106,8 @@ namespace NorseSense.Tests
         [InlineData("Cultivator", 3, 4, "3 × 3, 9 of 9")]
         [InlineData("Cultivator", 4, 4, "3 × 3, 9 of 9")]
         [InlineData("Hoe", 2, 4, "2 × 2, 4 tiles")]
+        [InlineData("Cultivator", 3, 2, "3 × 3, 9 of 9")]
+        [InlineData("Hoe", 2, 1, "2 × 2, 4 tiles")]
         public void AreaStopsAtTheMaximumSide(string tool, int max, int notches, string shown)
         {
             Farm(0);
@@ -114,6 +116,17 @@ namespace NorseSense.Tests
             Table("Hoe").m_pieces.Add(World.TerrainPrefab("cultivate", "$piece_cultivate", new TerrainOp.Settings { m_paintCleared = true }).gameObject);
             Out(tool, new Vector3(0f, 0f, 4f), notches);
             Assert.Contains(shown, Sim.DrawnText());
+        }
+
+        [Fact]
+        public void ALoweredLimitShrinksAChosenLineToOneThatFits()
+        {
+            Farm(0);
+            Out("Cultivator", new Vector3(0f, 0f, 4f), notches: 2);
+            Assert.Contains("Row of 5", Sim.DrawnText());
+            Plugin.MaxPlantGrid.Value = 3;
+            Sim.Frames(2);
+            Assert.Contains("Row of 3", Sim.DrawnText());
         }
 
         // Five ripe carrots within 5 m of the first, one 8 m away.

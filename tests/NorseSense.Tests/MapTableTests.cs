@@ -109,7 +109,7 @@ namespace NorseSense.Tests
             Load();
             ZNet.instance.m_isServer = false;
             ZNet.instance.m_peers.Add(new ZNetPeer(7));
-            MapTable table = Table(Player.GetPlayerID(), M("camp", 90f, 0f, PinType.Icon0), M("mine", 60f, 0f), M("river", 30f, 0f), M("hut", 120f, 0f));
+            MapTable table = Table(Player.GetPlayerID(), M("camp", 90f, 0f, PinType.Icon0, owner: 0L), M("mine", 60f, 0f), M("river", 30f, 0f), M("hut", 120f, 0f));
             World.AimAt(Player, table.m_readSwitch.transform.position);
             Sim.Frames(2);
             Assert.EndsWith("Read map\n[LeftShift + E] Manage markers", Regex.Replace(Hud.instance.m_hoverText, "<[^>]+>", ""));
@@ -141,6 +141,9 @@ namespace NorseSense.Tests
             Sim.Click("Crossed out");
             Assert.Equal(new[] { "mine" }, Rows);
             Sim.Click("Crossed out");
+            Sim.Click("Mine");
+            Assert.Equal(new[] { "camp" }, Rows);
+            Sim.Click("Mine");
             Sim.Click("Save to table");
             var saved = Stored(table).Markers;
             Assert.Equal(new[] { "camp", "mine", "ford" }, saved.Select(m => m.Name));
