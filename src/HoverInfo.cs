@@ -34,34 +34,34 @@ namespace NorseSense
             if (piece == null) return null;
             var plant = piece.GetComponent<Plant>();
             // A plant always gets a plant row, even when the same piece also has a Fireplace.
-            if (plant != null) return Plant(plant, piece);
+            if (plant != null) return PlantRow(plant, piece);
             var fire = piece.GetComponent<Fireplace>();
             // Fire rows appear only when the fire status setting is on.
-            return fire != null && Plugin.ShowFireStatus.Value ? Fire(fire, piece) : null;
+            return fire != null && Plugin.ShowFireStatus.Value ? FireRow(fire, piece) : null;
         }
 
         // Plant.Status already knows *why* it isn't growing; one line with the reason beats
         // making the player parse the hover text every time.
-        private static InfoRow Plant(Plant plant, Piece piece)
+        private static InfoRow PlantRow(Plant plant, Piece piece)
         {
             string name = Localization.instance.Localize(plant.m_name);
             switch (plant.GetStatus())
             {
-                case global::Plant.Status.Healthy:
+                case Plant.Status.Healthy:
                     return new InfoRow(name, "Growing", ReadyIn(plant), Tone.Good, piece.m_icon);
-                case global::Plant.Status.NoSun:
+                case Plant.Status.NoSun:
                     return Bad(plant, name, "no open sky", piece);
-                case global::Plant.Status.NotEnoughSpace:
+                case Plant.Status.NotEnoughSpace:
                     return Bad(plant, name, "too close to something", piece);
-                case global::Plant.Status.WrongBiome:
+                case Plant.Status.WrongBiome:
                     return Bad(plant, name, "wrong biome", piece);
-                case global::Plant.Status.NotCultivated:
+                case Plant.Status.NotCultivated:
                     return Bad(plant, name, "ground isn't cultivated", piece);
-                case global::Plant.Status.NoAttachPiece:
+                case Plant.Status.NoAttachPiece:
                     return Bad(plant, name, "nothing to climb on", piece);
-                case global::Plant.Status.TooHot:
+                case Plant.Status.TooHot:
                     return Bad(plant, name, "too hot", piece);
-                case global::Plant.Status.TooCold:
+                case Plant.Status.TooCold:
                     return Bad(plant, name, "too cold", piece);
                 default:
                     // Any status not listed gives no row at all.
@@ -93,7 +93,7 @@ namespace NorseSense
             catch (Exception) { return null; }
         }
 
-        private static InfoRow Fire(Fireplace fire, Piece piece)
+        private static InfoRow FireRow(Fireplace fire, Piece piece)
         {
             string name = Localization.instance.Localize(piece.m_name);
             if (fire.m_infiniteFuel) return null; // infinite fuel: the hover already says it

@@ -480,7 +480,7 @@ namespace NorseSense
             int lastVisible = Mathf.Min(_shown.Count, firstVisible + (int)(height / RowH) + 2);
             // Starting at int.MinValue, together with the i > firstVisible check, means no group
             // divider is drawn above the first visible row.
-            int shade = int.MinValue;
+            int previousGroup = int.MinValue;
             for (int i = firstVisible; i < lastVisible; i++)
             {
                 Row row = _shown[i];
@@ -495,13 +495,13 @@ namespace NorseSense
                     GUI.DrawTexture(new Rect(0, y, width - 20f, RowH), Texture2D.whiteTexture);
                     GUI.color = Color.white;
                 }
-                if (_onlyDuplicates && row.Group != shade && i > firstVisible)
+                if (_onlyDuplicates && row.Group != previousGroup && i > firstVisible)
                 {
                     GUI.color = new Color(Ui.GoldColor.r, Ui.GoldColor.g, Ui.GoldColor.b, 0.5f);
                     GUI.DrawTexture(new Rect(0, y, width - 20f, 1f), Texture2D.whiteTexture);
                     GUI.color = Color.white;
                 }
-                shade = row.Group;
+                previousGroup = row.Group;
 
                 DrawRow(row, y, width - 20f);
             }
