@@ -23,7 +23,7 @@ internal static class FireStatusPatch
 
         var problem = Problem(__instance, out var tone);
 
-        if (problem != null) __result += $"\n<color={(tone == Tone.Bad ? "#ff6f55" : "#f0b04a")}>{problem}</color>";
+        if (problem != null) __result += $"\n<color={(tone == Tone.Bad ? Ui.Bad : Ui.Warn)}>{problem}</color>";
     }
 
     internal static string Problem(Fireplace fire, out Tone tone)
@@ -61,8 +61,8 @@ internal static class FireStatusPatch
 
         // Rain with no roof is the first reason; any other wet state is put down to wind and too
         // little cover.
-        var wind = EnvMan.IsWet() && !Cover.IsUnderRoof(fire.transform.position + Vector3.up * fire.m_coverCheckOffset);
-        var reason = wind ? "rain and no roof above" : "strong wind and not enough cover (needs 70%)";
+        var rainNoRoof = EnvMan.IsWet() && !Cover.IsUnderRoof(fire.transform.position + Vector3.up * fire.m_coverCheckOffset);
+        var reason = rainNoRoof ? "rain and no roof above" : "strong wind and not enough cover (needs 70%)";
 
         tone = Tone.Warn;
 

@@ -476,9 +476,9 @@ internal class MapLayers : MonoBehaviour
             rt.anchorMin = rt.anchorMax = Vector2.zero; // sizes in the surface's own pixels
             pool.Add(image);
         }
-        var image2 = pool[index];
-        if (!image2.gameObject.activeSelf) image2.gameObject.SetActive(true);
-        return image2;
+        var pooled = pool[index];
+        if (!pooled.gameObject.activeSelf) pooled.gameObject.SetActive(true);
+        return pooled;
     }
 
     private TMP_Text GetLabel(int index)

@@ -45,7 +45,7 @@ internal class RemovalPreview : MonoBehaviour
     private static readonly MaterialProps GetMaterial = Create<MaterialProps>("GetMaterialProperties");
     private static readonly Func<WearNTear, float> GetSupport = Create<Func<WearNTear, float>>("GetSupport");
 
-    private static int _rayMask;
+    private static int _overlapMask;
     private static int _terrainLayer = -1;
     /// <summary>
     /// Shared overlap buffer; contacts past 128 for one collider are dropped.
@@ -187,11 +187,11 @@ internal class RemovalPreview : MonoBehaviour
 
     private void Simulate(WearNTear removed)
     {
-        if (_rayMask == 0)
+        if (_overlapMask == 0)
         {
             // Pieces and static geometry, plus terrain so pieces sitting on a slope count as
             // touching it.
-            _rayMask = LayerMask.GetMask("piece", "Default", "static_solid", "Default_small", "terrain");
+            _overlapMask = LayerMask.GetMask("piece", "Default", "static_solid", "Default_small", "terrain");
             _terrainLayer = LayerMask.NameToLayer("terrain");
         }
 
@@ -272,7 +272,7 @@ internal class RemovalPreview : MonoBehaviour
             // extent of 1.15.
             halfSize = (halfSize + Vector3.one * 0.3f) * 0.5f;
 
-            var count = Physics.OverlapBoxNonAlloc(boxCenter, halfSize, Hits, rotation, _rayMask);
+            var count = Physics.OverlapBoxNonAlloc(boxCenter, halfSize, Hits, rotation, _overlapMask);
             for (var i = 0; i < count; i++)
             {
                 var other = Hits[i];
@@ -379,8 +379,8 @@ internal class RemovalPreview : MonoBehaviour
         if (skip >= 0)
             fell[skip] = true;
 
-        var known = new List<Vector3>();
-        var knownDistance = new List<float>();
+        var supportPoints = new List<Vector3>();
+        var verticalSupport = new List<float>();
 
         // At most 10 outer cycles; each one marks pieces below their minimum as fallen and
         // recomputes support from the ground up.
@@ -400,8 +400,8 @@ internal class RemovalPreview : MonoBehaviour
                         continue;
 
                     var newSupport = 0f;
-                    known.Clear();
-                    knownDistance.Clear();
+                    supportPoints.Clear();
+                    verticalSupport.Clear();
 
                     foreach (var edge in node.Edges)
                     {
@@ -424,20 +424,20 @@ internal class RemovalPreview : MonoBehaviour
                                 * edge.Distance * contribution);
                         }
 
-                        known.Add(edge.Point);
-                        knownDistance.Add(contribution - node.Vertical * edge.Distance * contribution);
+                        supportPoints.Add(edge.Point);
+                        verticalSupport.Add(contribution - node.Vertical * edge.Distance * contribution);
                     }
 
-                    for (var a = 0; a < known.Count - 1; a++)
+                    for (var a = 0; a < supportPoints.Count - 1; a++)
                     {
-                        var av = known[a] - node.Com;
+                        var av = supportPoints[a] - node.Com;
                         av.y = 0f;
-                        for (var b = a + 1; b < known.Count; b++)
+                        for (var b = a + 1; b < supportPoints.Count; b++)
                         {
-                            var contribution = (knownDistance[a] + knownDistance[b]) * 0.5f;
+                            var contribution = (verticalSupport[a] + verticalSupport[b]) * 0.5f;
                             if (contribution <= newSupport)
                                 continue;
-                            var bv = known[b] - node.Com;
+                            var bv = supportPoints[b] - node.Com;
                             bv.y = 0f;
                             // Two supports below on roughly opposite sides, at least 100 degrees
                             // apart in plan, can carry the average of their vertical values.

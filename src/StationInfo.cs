@@ -208,11 +208,11 @@ internal static class StationInfo
         bool lands = ghost.m_stack || !HasAttached(ghost.GetComponent<Piece>()?.m_name);
 
         // Example: three stations in reach, two lacking the piece, gives "upgrades 2 of 3".
-        string hint2 = Stations.Count > 1 ? $"upgrades {upgrades} of {Stations.Count} {what}s in reach" : null;
+        string reachHint = Stations.Count > 1 ? $"upgrades {upgrades} of {Stations.Count} {what}s in reach" : null;
 
         return lands
-            ? new InfoRow(what, $"Level {level} » <b>{level + 1}</b>", hint2, Tone.Good, ghost.m_craftingStation.m_icon)
-            : new InfoRow(what, $"Already has a {piece}, stays level {level}", hint2, Tone.Warn, ghost.m_craftingStation.m_icon);
+            ? new InfoRow(what, $"Level {level} » <b>{level + 1}</b>", reachHint, Tone.Good, ghost.m_craftingStation.m_icon)
+            : new InfoRow(what, $"Already has a {piece}, stays level {level}", reachHint, Tone.Warn, ghost.m_craftingStation.m_icon);
     }
 
     // Why the game refuses to craft here: no roof, too little cover, or no fire.
