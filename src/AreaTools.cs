@@ -442,12 +442,7 @@ internal class AreaTools : MonoBehaviour
         for (int i = 0; i < Cells.Count; i++)
             if (Cells[i] != center) PendingCells.Add(Cells[i]);
         // Nearest first, so running out of materials, stamina or durability drops the outer cells.
-        PendingCells.Sort((a, b) =>
-        {
-            Vector3 delta = a - center;
-            float da = delta.sqrMagnitude;
-            return da.CompareTo((b - center).sqrMagnitude);
-        });
+        PendingCells.Sort((a, b) => (a - center).sqrMagnitude.CompareTo((b - center).sqrMagnitude));
 
         _pending = piece;
         _pendingCenter = center;

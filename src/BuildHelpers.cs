@@ -147,12 +147,11 @@ namespace NorseSense
             _comfortAfter = _comfortNow;
 
             _noGainReason = null;
-            float haveRange = 10f;
             // Gain is only shown when the ghost stands within the same range that the comfort scan
             // uses around the player.
-            if (_inShelter && Vector3.Distance(pos, ghost.transform.position) >= haveRange)
+            if (_inShelter && Vector3.Distance(pos, ghost.transform.position) >= ComfortInfo.Radius)
             {
-                _noGainReason = $"too far from you, comfort counts within {haveRange:0} m";
+                _noGainReason = $"too far from you, comfort counts within {ComfortInfo.Radius:0} m";
             }
             else if (_inShelter)
             {
@@ -199,9 +198,9 @@ namespace NorseSense
 
             bool showFine = FineModifierHeld() || Time.time < RotationShownUntil;
 
-            InfoRow grassLine = PlantPreview.Line;
-            InfoRow point = grassLine == null ? PlacementInfo.Line : null;
-            InfoRow aim = grassLine == null ? _shelterLine : null;
+            InfoRow plantLine = PlantPreview.Line;
+            InfoRow placementLine = plantLine == null ? PlacementInfo.Line : null;
+            InfoRow shelterLine = plantLine == null ? _shelterLine : null;
 
             InfoLines lines = Lines;
             lines.Clear();
@@ -214,8 +213,8 @@ namespace NorseSense
             if (Freecam.Active)
                 Freecam.AddRows(lines, player);
 
-            lines.Add(grassLine, held);
-            lines.Add(point, held);
+            lines.Add(plantLine, held);
+            lines.Add(placementLine, held);
             AreaTools.AddRows(lines);
             lines.Add(_stationLine, held);
             lines.Add(TerrainInfo.Line, held);
@@ -235,10 +234,10 @@ namespace NorseSense
             bool fine = FineModifierHeld();
             // A good shelter line is hidden unless it explains a comfort preview or the fine
             // modifier is held. Only problems show by default.
-            if (aim != null && aim.Tone == Tone.Good && !_showComfort && !fine)
-                aim = null;
+            if (shelterLine != null && shelterLine.Tone == Tone.Good && !_showComfort && !fine)
+                shelterLine = null;
 
-            lines.Add(aim);
+            lines.Add(shelterLine);
             lines.Add(_hoverLine);
             // The support line appears only when it warns or when the fine modifier is held.
             if (_supportLine != null && (fine || _supportLine.Tone == Tone.Warn || _supportLine.Tone == Tone.Bad))
@@ -305,10 +304,10 @@ namespace NorseSense
             if (__instance != Player.m_localPlayer)
                 return;
 
-            int fromRight = BuildHelpers.PlaceRotation(__instance);
+            int afterUpdate = BuildHelpers.PlaceRotation(__instance);
             // Runs only when this frame's input moved the vanilla counter while the fine modifier
             // is held. Plain scrolling still changes the vanilla index.
-            if (fromRight == __state || !BuildHelpers.FineModifierHeld())
+            if (afterUpdate == __state || !BuildHelpers.FineModifierHeld())
                 return;
 
             // Take it back from the vanilla counter, the ghost follows the angle instead
@@ -317,7 +316,7 @@ namespace NorseSense
             // Turns the scroll steps the game just added into fine degrees. For example, one notch
             // at a 1° fine step moves the offset from 359° to 0°, since the sum wraps at 360.
             BuildHelpers.FineOffset = Mathf.Repeat(
-                BuildHelpers.FineOffset + (fromRight - __state) * Plugin.FineRotationStep.Value, 360f);
+                BuildHelpers.FineOffset + (afterUpdate - __state) * Plugin.FineRotationStep.Value, 360f);
         }
     }
 

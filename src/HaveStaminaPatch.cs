@@ -23,9 +23,9 @@ internal static class HaveStaminaPatch
             return;
         }
 
-        bool blockedByThePatch = StaminaPatches.GetToolMultiplier(__instance) <= 0f;
+        bool noStaminaCost = StaminaPatches.GetToolMultiplier(__instance) <= 0f;
         // Only failures while the multiplier is zero or below are flipped; other failures stand.
-        if (!__result && blockedByThePatch)
+        if (!__result && noStaminaCost)
         {
             __result = true;
         }

@@ -96,12 +96,12 @@ namespace NorseSense
             var pos = ghost.transform.position;
             var blocked = WhyWontGrow(ghostPlant, pos);
             // When Compat reports changed plant rules, both verdicts carry this caveat.
-            var profileNote = Compat.PlantRulesChangedBy != null
+            var rulesCaveat = Compat.PlantRulesChangedBy != null
                 ? "may not be exact: " + Compat.PlantRulesChangedBy : null;
             var what = Localization.instance.Localize(ghostPlant.m_name);
             Line = blocked == null
-                ? new InfoRow("Planting", what + " will grow here", profileNote, Tone.Good)
-                : new InfoRow("Planting", "Won't grow, " + blocked, profileNote, Tone.Bad);
+                ? new InfoRow("Planting", what + " will grow here", rulesCaveat, Tone.Good)
+                : new InfoRow("Planting", "Won't grow, " + blocked, rulesCaveat, Tone.Bad);
 
             _ghostRing.gameObject.SetActive(true);
             _ghostRing.startColor = _ghostRing.endColor = blocked == null ? GrowColor : BlockedColor;
