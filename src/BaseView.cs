@@ -100,12 +100,12 @@ internal static class BaseView
     internal static void DrawLegend(Legend legend)
     {
         Matrix4x4 saved = Ui.BeginScaled(out float sw, out float sh);
-        int lives = 0;
+        int swatchLines = 0;
         foreach (KeyValuePair<Color, string> pair in legend.Lines)
-            if (pair.Key.a > 0f) lives++;
+            if (pair.Key.a > 0f) swatchLines++;
         // This counts lines without a swatch, not only warnings; the divider is needed only when
         // both kinds appear.
-        int warns = legend.Lines.Count - lives;
+        int plainLines = legend.Lines.Count - swatchLines;
 
         bool bar = legend.BarFraction >= 0f;
         float width = TabsWidth();
@@ -116,7 +116,7 @@ internal static class BaseView
         float w = Mathf.Clamp(width + 24f + 4f, 300f, 520f);
         // 58 covers the padding, tabs and divider; each line is 22, the bar 37, and the divider
         // between the two kinds of line 9.
-        float h = 58f + (bar ? 37f : 0f) + legend.Lines.Count * 22f + (warns > 0 && lives > 0 ? 9f : 0f);
+        float h = 58f + (bar ? 37f : 0f) + legend.Lines.Count * 22f + (plainLines > 0 && swatchLines > 0 ? 9f : 0f);
 
         // The target rect is saved before animation, so dragging and saving work on where the
         // panel settles, not on its animated frame.
@@ -124,10 +124,10 @@ internal static class BaseView
         LegendDrawnAt = Time.unscaledTime;
 
         Rect rect = LegendMotion.Step(LegendRect);
-        Color faded = GUI.color;
+        Color prevColor = GUI.color;
         // The fade multiplies the current alpha, and the old colour is put back afterwards so
         // later GUI isn't dimmed.
-        GUI.color = new Color(faded.r, faded.g, faded.b, faded.a * LegendMotion.Alpha);
+        GUI.color = new Color(prevColor.r, prevColor.g, prevColor.b, prevColor.a * LegendMotion.Alpha);
         Ui.Panel(rect);
         GUI.BeginClip(rect);
 
@@ -147,9 +147,9 @@ internal static class BaseView
             y += 37f;
         }
 
-        // Starting as already warned when there are no swatch lines keeps a divider from appearing
-        // at the top.
-        bool warned = lives == 0;
+        // Starting as if the divider were drawn when there are no swatch lines keeps a divider from
+        // appearing at the top.
+        bool dividerDrawn = swatchLines == 0;
         foreach (KeyValuePair<Color, string> pair in legend.Lines)
         {
             float textX = x;
@@ -158,9 +158,9 @@ internal static class BaseView
                 Ui.Swatch(new Rect(x + 1f, y + 5f, 12f, 12f), pair.Key);
                 textX += 22f;
             }
-            else if (!warned)
+            else if (!dividerDrawn)
             {
-                warned = true;
+                dividerDrawn = true;
                 Ui.Divider(x, y + 4f, iw);
                 y += 9f;
             }
@@ -170,7 +170,7 @@ internal static class BaseView
         }
 
         GUI.EndClip();
-        GUI.color = faded;
+        GUI.color = prevColor;
         // The matrix from BeginScaled must be put back, or every later GUI call would be drawn
         // scaled.
         GUI.matrix = saved;

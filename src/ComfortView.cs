@@ -232,9 +232,9 @@ namespace NorseSense
                 for (int corner = 0; corner < 4; corner++)
                 {
                     _verts[v + corner] = new Vector3(
-                        x0 + ((corner == 0 || corner == 1) ? 0.05f : 1f - 0.05f),
+                        x0 + ((corner == 0 || corner == 1) ? 0.05f : Cell - 0.05f),
                         y,
-                        z0 + ((corner == 0 || corner == 3) ? 0.05f : 1f - 0.05f));
+                        z0 + ((corner == 0 || corner == 3) ? 0.05f : Cell - 0.05f));
                     _colors[v + corner] = color;
                 }
             }
@@ -313,7 +313,7 @@ namespace NorseSense
                 // The comfort here against the best in reach.
                 _legend.BarFraction = Mathf.Clamp01(_here / (float)_best);
                 _legend.BarText = string.Format("Here <b>{0}</b>, best <b>{1}</b> <size=12><color={2}>(Rested {3:0} min)</color></size>",
-                    _here, _best, "#b9ad98", ComfortInfo.RestedMinutes(_best));
+                    _here, _best, Ui.Muted, ComfortInfo.RestedMinutes(_best));
                 _legend.BarColor = Color.Lerp(LowColor, HighColor, _legend.BarFraction);
             }
             if (_sheltered == 0)

@@ -175,8 +175,8 @@ internal class RepairView : MonoBehaviour
         }
 
         // Paints the new set, then clears the pieces that are no longer in it.
-        foreach (var new_ in _next)
-            if (new_.Key != null) Tint(new_.Key, new_.Value);
+        foreach (var pair in _next)
+            if (pair.Key != null) Tint(pair.Key, pair.Value);
 
         // Pieces that dropped out of range or were repaired lose their tint here, before _tinted
         // is replaced.
@@ -184,8 +184,8 @@ internal class RepairView : MonoBehaviour
             if (wnt != null && !_next.ContainsKey(wnt)) Untint(wnt);
 
         _tinted.Clear();
-        foreach (var new_ in _next)
-            _tinted[new_.Key] = new_.Value;
+        foreach (var pair in _next)
+            _tinted[pair.Key] = pair.Value;
 
         _pieces = pieces;
         _damaged = damaged;

@@ -20,7 +20,7 @@ namespace NorseSense
         /// The default tilt limit of 35 degrees is 0.61086524 radians. Its cosine, about 0.819, is
         /// the lowest normal.y that still counts as flat enough.
         /// </summary>
-        private static readonly float MinNormalY = Mathf.Cos(0.61086524f);
+        private static readonly float MinNormalY = Mathf.Cos(DefaultMaxTilt * Mathf.Deg2Rad);
 
         internal static readonly Color ProtectedColor = Ui.Alpha(Ui.GoodColor, 0.13f);
         internal static readonly Color ExposedColor = Ui.Alpha(Ui.BadColor, 0.34f);

@@ -494,7 +494,7 @@ namespace NorseSense
                         parent = new GameObject("Nest");
                         parent.transform.SetParent(_viewRoot.transform, false);
                         var pos = area.transform.position;
-                        DrawRing(CreateLine(parent.transform, "Trigger", NestTriggerColor, GroundOffset), pos, area.m_triggerDistance);
+                        DrawRing(CreateLine(parent.transform, "Trigger", NestTriggerColor, .15f), pos, area.m_triggerDistance);
                         DrawRing(CreateLine(parent.transform, "Spawn", NestSpawnColor, .2f), pos, area.m_spawnRadius);
                         _nestMarkers[area] = parent;
                     }
@@ -668,9 +668,9 @@ namespace NorseSense
             }
 
             if (_unlockedRaids > 0 && !_noBase)
-                _legend.Add(_baseValue >= 3
+                _legend.Add(_baseValue >= SpawnRules.RaidBaseValue
                     ? "<color=#f0b04a>Raids can come here</color>"
-                    : $"Raids won't come here <color=#b9ad98>(needs {3}+ base pieces like fires and beds)</color>");
+                    : $"Raids won't come here <color=#b9ad98>(needs {SpawnRules.RaidBaseValue}+ base pieces like fires and beds)</color>");
 
             if (Compat.SpawnRulesChangedBy != null)
                 _legend.Add($"<color=#f0b04a>Spawn rules changed by {Compat.SpawnRulesChangedBy}: may be off</color>");
