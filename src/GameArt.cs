@@ -52,12 +52,12 @@ namespace NorseSense
             if (sprite.packed && sprite.packingRotation != SpritePackingRotation.None)
                 return false;
 
-            var triangles = sprite.uv; // raw packed UVs when packed, else == textureRect normalized
-            if (triangles == null || triangles.Length == 0) return false;
+            var uvs = sprite.uv; // raw packed UVs when packed, else == textureRect normalized
+            if (uvs == null || uvs.Length == 0) return false;
             // The UV bounds are the min and max over every UV vertex, e.g. UVs from (0.25,0.5) to
             // (0.5,0.75) give a rect at 0.25,0.5 sized 0.25 by 0.25.
-            Vector2 lo = triangles[0], hi = triangles[0];
-            foreach (var p in triangles) { lo = Vector2.Min(lo, p); hi = Vector2.Max(hi, p); }
+            Vector2 lo = uvs[0], hi = uvs[0];
+            foreach (var p in uvs) { lo = Vector2.Min(lo, p); hi = Vector2.Max(hi, p); }
             uv = Rect.MinMaxRect(lo.x, lo.y, hi.x, hi.y);
             return uv.width > 0f && uv.height > 0f;
         }
@@ -65,10 +65,10 @@ namespace NorseSense
         // True when the sprite's mesh spans its whole rect, so the UV bounds map onto the full image.
         private static bool CoversRect(Sprite sprite)
         {
-            var triangles = sprite.vertices; // mesh vertices, pivot-relative
-            if (triangles == null || triangles.Length == 0) return false;
-            Vector2 lo = triangles[0], hi = triangles[0];
-            foreach (var p in triangles) { lo = Vector2.Min(lo, p); hi = Vector2.Max(hi, p); }
+            var vertices = sprite.vertices; // mesh vertices, pivot-relative
+            if (vertices == null || vertices.Length == 0) return false;
+            Vector2 lo = vertices[0], hi = vertices[0];
+            foreach (var p in vertices) { lo = Vector2.Min(lo, p); hi = Vector2.Max(hi, p); }
             // Mesh extents are in world units; multiplying by pixelsPerUnit gives pixels, e.g.
             // 1.28 units at 100 ppu is 128 px, compared against rect with 1.5 px slack.
             Vector2 covered = (hi - lo) * sprite.pixelsPerUnit;
@@ -102,10 +102,10 @@ namespace NorseSense
                 copy.hideFlags = HideFlags.HideAndDontSave;
                 copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 copy.Apply();
-                var b = sprite.border; // Vector4 x/y/z/w = left/bottom/right/top
+                var spriteBorder = sprite.border; // Vector4 x/y/z/w = left/bottom/right/top
                 // RectOffset takes left, right, top, bottom, so the Vector4 components are
                 // reordered as x, z, w, y.
-                border = new RectOffset(Mathf.RoundToInt(b.x), Mathf.RoundToInt(b.z), Mathf.RoundToInt(b.w), Mathf.RoundToInt(b.y));
+                border = new RectOffset(Mathf.RoundToInt(spriteBorder.x), Mathf.RoundToInt(spriteBorder.z), Mathf.RoundToInt(spriteBorder.w), Mathf.RoundToInt(spriteBorder.y));
                 return copy;
             }
             catch (Exception e)
@@ -129,23 +129,23 @@ namespace NorseSense
             if (bottom == null || top == null || bottom.width != top.width || bottom.height != top.height)
                 return null;
 
-            var a = bottom.GetPixels();
-            var b = top.GetPixels();
-            for (int i = 0; i < a.Length; i++)
+            var bottomPixels = bottom.GetPixels();
+            var topPixels = top.GetPixels();
+            for (int i = 0; i < bottomPixels.Length; i++)
             {
                 // Straight alpha, not premultiplied: the top colour is laid over the bottom by its own alpha.
-                float t = b[i].a;
-                a[i] = new Color(
-                    Mathf.Lerp(a[i].r, b[i].r, t),
-                    Mathf.Lerp(a[i].g, b[i].g, t),
-                    Mathf.Lerp(a[i].b, b[i].b, t),
-                    Mathf.Max(a[i].a, t));
+                float t = topPixels[i].a;
+                bottomPixels[i] = new Color(
+                    Mathf.Lerp(bottomPixels[i].r, topPixels[i].r, t),
+                    Mathf.Lerp(bottomPixels[i].g, topPixels[i].g, t),
+                    Mathf.Lerp(bottomPixels[i].b, topPixels[i].b, t),
+                    Mathf.Max(bottomPixels[i].a, t));
             }
 
             var copy = new Texture2D(bottom.width, bottom.height, TextureFormat.RGBA32, false, false);
             copy.wrapMode = TextureWrapMode.Clamp;
             copy.hideFlags = HideFlags.HideAndDontSave;
-            copy.SetPixels(a);
+            copy.SetPixels(bottomPixels);
             copy.Apply();
             return copy;
         }

@@ -89,9 +89,9 @@ namespace NorseSense
             }
             float iconPad = anyIcon ? IconSize + 8f : 0f, labelPad = labelW > 0 ? labelW + 12f : 0f;
             foreach (var row in lines.Rows) valueW = Mathf.Max(valueW, ValueWidth(row));
-            float hints = HintsWidth(lines);
+            float hintsW = HintsWidth(lines);
             // Width is held between 260 and 70% of the screen width, whatever the content.
-            float w = Mathf.Clamp(Mathf.Max(9f + iconPad + labelPad + valueW, hints) + 2 * PadX, 260f, sw * 0.7f);
+            float w = Mathf.Clamp(Mathf.Max(9f + iconPad + labelPad + valueW, hintsW) + 2 * PadX, 260f, sw * 0.7f);
             // The divider's 7 px gap is added only when there are both rows and hints.
             float boxH = 2 * PadY + lines.Count * RowH + (lines.HintKeys.Count > 0 ? HintH + (lines.Count > 0 ? 7f : 0f) : 0f);
             // LastRect stores the placed rect before animation, so callers see where the box
@@ -102,11 +102,11 @@ namespace NorseSense
             GUI.color = new Color(tint.r, tint.g, tint.b, tint.a * Motion.Alpha);
             Ui.Panel(r);
             GUI.BeginClip(r);
-            float right = r.width - 14f, y = 9f;
+            float right = r.width - PadX, y = PadY;
             foreach (var row in lines.Rows)
             {
-                float x = 14f;
-                if (row.Tone != Tone.None) Ui.Accent(new Rect(x, y + 5f, 3f, 16f), ToneColor(row.Tone));
+                float x = PadX;
+                if (row.Tone != Tone.None) Ui.Accent(new Rect(x, y + 5f, AccentW, 16f), ToneColor(row.Tone));
                 x += 9f;
                 if (anyIcon)
                 {
@@ -137,8 +137,8 @@ namespace NorseSense
             }
             if (lines.HintKeys.Count > 0)
             {
-                if (lines.Count > 0) { Ui.Divider(PadX, y + 3f, r.width - 28f); y += 7f; }
-                DrawHints(lines, (r.width - hints) * 0.5f, y);
+                if (lines.Count > 0) { Ui.Divider(PadX, y + 3f, r.width - 2 * PadX); y += 7f; }
+                DrawHints(lines, (r.width - hintsW) * 0.5f, y);
             }
             GUI.EndClip();
             GUI.color = tint;
@@ -193,23 +193,12 @@ namespace NorseSense
             // tone; the seventh slot goes to the "More" row.
             for (int rank = 3; rank >= 0 && Kept.Count < MaxRows - 1; rank--)
                 foreach (var row in rows)
-                    if ((int)row.Tone == ToneRank(rank) && Kept.Count < MaxRows - 1) Kept.Add(row);
+                    if ((int)row.Tone == rank && Kept.Count < MaxRows - 1) Kept.Add(row);
             Folded.Clear();
             foreach (var row in rows)
                 if (!Kept.Contains(row)) Folded.Add(row.Label ?? row.Value);
             rows.RemoveAll(row => !Kept.Contains(row));
             rows.Add(new InfoRow("More", "<color=#b9ad98>" + string.Join(", ", Folded) + "</color>"));
-        }
-
-        private static int ToneRank(int rank)
-        {
-            switch (rank)
-            {
-                case 3: return 3;
-                case 2: return 2;
-                case 1: return 1;
-                default: return 0;
-            }
         }
 
         private static void DrawCompass(Rect r, int open)
@@ -329,9 +318,9 @@ namespace NorseSense
             {
                 // Disabled and nearly invisible graphics (alpha under 0.05) don't count towards
                 // the content area.
-                if (!g.enabled || g.color.a < 0.05f || !ScreenRect(g.rectTransform, scale, out Rect e)) continue;
-                r = found ? Rect.MinMaxRect(Mathf.Min(r.xMin, e.xMin), Mathf.Min(r.yMin, e.yMin),
-                    Mathf.Max(r.xMax, e.xMax), Mathf.Max(r.yMax, e.yMax)) : e;
+                if (!g.enabled || g.color.a < 0.05f || !ScreenRect(g.rectTransform, scale, out Rect graphicRect)) continue;
+                r = found ? Rect.MinMaxRect(Mathf.Min(r.xMin, graphicRect.xMin), Mathf.Min(r.yMin, graphicRect.yMin),
+                    Mathf.Max(r.xMax, graphicRect.xMax), Mathf.Max(r.yMax, graphicRect.yMax)) : graphicRect;
                 found = true;
             }
             return found;

@@ -72,13 +72,13 @@ internal class LayoutMode : MonoBehaviour
     {
         return _boxes ?? (_boxes = new Box[]
         {
-            new Box { Name = "Legend", Margin = 10f,
+            new Box { Name = "Legend", Margin = BaseView.Edge,
                 Where = (sw, sh) => { Vector2 s = Size(BaseView.LegendRect, 320f, 250f); return BaseView.PlaceLegend(s.x, s.y, sw, sh); },
                 Save = BaseView.SaveLegendPlace, Reset = () => { Plugin.LegendX.Value = (float)Plugin.LegendX.DefaultValue; Plugin.LegendY.Value = (float)Plugin.LegendY.DefaultValue; } },
             new Box { Name = "Build info",
                 Where = (sw, sh) => { Vector2 s = Size(InfoBox.LastRect, 360f, 110f); return InfoBox.PlaceOnScreen(s.x, s.y, sw, sh); },
                 Save = InfoBox.SavePlace, Reset = () => { Plugin.BuildInfoX.Value = (float)Plugin.BuildInfoX.DefaultValue; Plugin.BuildInfoY.Value = (float)Plugin.BuildInfoY.DefaultValue; } },
-            new Box { Name = "Comfort card", Margin = 10f,
+            new Box { Name = "Comfort card", Margin = ComfortInfo.Margin,
                 Where = (sw, sh) => { Vector2 s = Size(ComfortInfo.LastRect, 260f, 90f); return ComfortInfo.Place(s.x, s.y, sw, sh, Screen.height / sh); },
                 Save = ComfortInfo.SavePlace, Reset = () => { Plugin.ComfortX.Value = -1f; Plugin.ComfortY.Value = -1f; } },
         });
@@ -194,12 +194,12 @@ internal class LayoutMode : MonoBehaviour
                 {
                     Rect r = _dragging.Rect;
                     r.position = m - _grab;
-                    float w = _dragging.Margin;
+                    float margin = _dragging.Margin;
                     // Mathf.Max keeps the upper bound at least the margin, so a panel wider than
                     // the screen pins to the left margin instead of Clamp getting an inverted
                     // range.
-                    r.x = Mathf.Clamp(r.x, w, Mathf.Max(w, sw - r.width - w));
-                    r.y = Mathf.Clamp(r.y, w, Mathf.Max(w, sh - r.height - w));
+                    r.x = Mathf.Clamp(r.x, margin, Mathf.Max(margin, sw - r.width - margin));
+                    r.y = Mathf.Clamp(r.y, margin, Mathf.Max(margin, sh - r.height - margin));
                     _dragging.Rect = r;
                     e.Use();
                 }

@@ -83,7 +83,7 @@ namespace NorseSense
         internal static ConfigEntry<bool> ShowPortalPairing, ShowTeleportBlockers, ShowFireStatus;
 
         private Harmony _harmony;
-        private GameObject _spawnViewObject;
+        private GameObject _featureObject;
         private bool _patched;
         private readonly List<KeyValuePair<ConfigDefinition, ConfigEntryBase>> _moved = new List<KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
         private int _order = 1000;
@@ -104,26 +104,26 @@ namespace NorseSense
                 "Set by layout mode. -1 = automatic, under the status effects.", "General", new AcceptableValueRange<float>(-1f, 1f), true);
             AutoCompat = Bind(general, "Auto-adjust for other mods", true, "Turns off features another mod already does (like fine rotation with Gizmo).", "Compatibility");
             ShowCompatWarnings = Bind(general, "Show warnings in game", true, "Message in game when another mod overlaps. Always written to the log.", "Compatibility", null, true);
-            LimitPlayers = Bind("1. General", "Server limits", false, "When you host or run a server: players with Norse Sense can't go past your freecam, area tool, stamina, build distance and pickup settings. They can still pick less. No effect on players without the mod.", "1. General");
+            LimitPlayers = Bind(general, "Server limits", false, "When you host or run a server: players with Norse Sense can't go past your freecam, area tool, stamina, build distance and pickup settings. They can still pick less. No effect on players without the mod.", "1. General");
 
-            var spawn = "2. Base View";
-            ToggleKey = Bind(spawn, "Toggle key", new KeyboardShortcut(KeyCode.F7),
+            var baseView = "2. Base View";
+            ToggleKey = Bind(baseView, "Toggle key", new KeyboardShortcut(KeyCode.F7),
                 "Steps through the base view modes, then off.", "Base View");
-            BaseViewModes = Bind(spawn, "Modes in cycle", ViewModes.All,
+            BaseViewModes = Bind(baseView, "Modes in cycle", ViewModes.All,
                 "Which modes the toggle key steps through before switching off.", "Base View", null, true);
-            BaseViewMode = Bind(spawn, "Mode", ViewMode.Off,
+            BaseViewMode = Bind(baseView, "Mode", ViewMode.Off,
                 "What the base view shows. Spawns = where monsters can spawn, Repairs = damaged and weathering pieces, Comfort = comfort on the floor around you.", "Base View", null, true);
-            ShowLegend = Bind(spawn, "Show legend", true, "Colour key and stats while the base view is on.", "Base View", null, false);
-            MaxDisplayDistance = Bind(spawn, "Max display distance", 100f, "How far away rings, nests and damaged pieces show up (m).", "Base View", new AcceptableValueRange<float>(20f, 500f), true);
-            ShowBaseRings = Bind(spawn, "Show base coverage rings", true, "Spawns: rings around workbenches, fires and other pieces that stop spawns.", "Spawn Display", null, true);
-            ShowSpawners = Bind(spawn, "Show nests and spawners", true, "Spawns: marks greydwarf nests, bone piles and other spawners.", "Spawn Display", null, true);
-            PreviewWhileBuilding = Bind(spawn, "Preview while building", true, "Spawns: the area a workbench or fire will protect, while you place it.", "Spawn Display", null, true);
-            ShowOnMap = Bind(spawn, "Show on map", true, "Spawns: safe and unsafe ground on the minimap and map too.", "Spawn Display", null, true);
-            OverlayRadius = Bind(spawn, "Overlay radius", 32f, "Size of the ground overlay around you (m). Bigger costs more FPS.", "Spawn Display", new AcceptableValueRange<float>(10f, 64f), true);
-            OverlayCellSize = Bind(spawn, "Overlay cell size", 2f, "Size of each overlay square (m). Smaller is more precise but costs more FPS.", "Spawn Display", new AcceptableValueRange<float>(1f, 4f), true);
-            MapOverlayRadius = Bind(spawn, "Map overlay radius", 96f, "How far around you the map overlay checks (m). Only loaded ground works, about 100 m.", "Spawn Display", new AcceptableValueRange<float>(32f, 160f), true);
-            LegendX = Bind(spawn, "Legend position X", 1f, "0 = left, 1 = right. Easiest set with layout mode.", "Base View", new AcceptableValueRange<float>(0f, 1f), true);
-            LegendY = Bind(spawn, "Legend position Y", 0.6f, "0 = top, 1 = bottom. Easiest set with layout mode.", "Base View", new AcceptableValueRange<float>(0f, 1f), true);
+            ShowLegend = Bind(baseView, "Show legend", true, "Colour key and stats while the base view is on.", "Base View", null, false);
+            MaxDisplayDistance = Bind(baseView, "Max display distance", 100f, "How far away rings, nests and damaged pieces show up (m).", "Base View", new AcceptableValueRange<float>(20f, 500f), true);
+            ShowBaseRings = Bind(baseView, "Show base coverage rings", true, "Spawns: rings around workbenches, fires and other pieces that stop spawns.", "Spawn Display", null, true);
+            ShowSpawners = Bind(baseView, "Show nests and spawners", true, "Spawns: marks greydwarf nests, bone piles and other spawners.", "Spawn Display", null, true);
+            PreviewWhileBuilding = Bind(baseView, "Preview while building", true, "Spawns: the area a workbench or fire will protect, while you place it.", "Spawn Display", null, true);
+            ShowOnMap = Bind(baseView, "Show on map", true, "Spawns: safe and unsafe ground on the minimap and map too.", "Spawn Display", null, true);
+            OverlayRadius = Bind(baseView, "Overlay radius", 32f, "Size of the ground overlay around you (m). Bigger costs more FPS.", "Spawn Display", new AcceptableValueRange<float>(10f, 64f), true);
+            OverlayCellSize = Bind(baseView, "Overlay cell size", 2f, "Size of each overlay square (m). Smaller is more precise but costs more FPS.", "Spawn Display", new AcceptableValueRange<float>(1f, 4f), true);
+            MapOverlayRadius = Bind(baseView, "Map overlay radius", 96f, "How far around you the map overlay checks (m). Only loaded ground works, about 100 m.", "Spawn Display", new AcceptableValueRange<float>(32f, 160f), true);
+            LegendX = Bind(baseView, "Legend position X", 1f, "0 = left, 1 = right. Easiest set with layout mode.", "Base View", new AcceptableValueRange<float>(0f, 1f), true);
+            LegendY = Bind(baseView, "Legend position Y", 0.6f, "0 = top, 1 = bottom. Easiest set with layout mode.", "Base View", new AcceptableValueRange<float>(0f, 1f), true);
 
             var building = "3. Building";
             ShowBuildInfo = Bind(building, "Show build info", true,
@@ -171,50 +171,50 @@ namespace NorseSense
             FreecamRange = Bind(freecam, "Max distance", 25f, "How far the camera can fly from you (m).", "Freecam", new AcceptableValueRange<float>(5f, 40f), false);
             FreecamReach = Bind(freecam, "Reach", 8f, "How far from the camera you can place and remove pieces (m).", "Freecam", new AcceptableValueRange<float>(3f, 15f), true);
 
-            var area = "5. Farming";
-            ShowPlantingPreview = Bind(area, "Planting preview", true, "Whether a seed will grow where you aim, and why not.", "Farming", null, true);
-            ShowPlantSpacing = Bind(area, "Show plant spacing", true, "The grow space of nearby plants. Red = not growing.", "Farming", null, true);
-            HarvestArea = Bind(area, "Harvest area", true, "Hold the harvest key while picking a crop and every ripe crop of the same kind around it is picked too.", "5. Farming", null);
-            HarvestKey = Bind(area, "Harvest key", KeyCode.LeftAlt, "Hold while picking to harvest an area. None = off.", "5. Farming");
-            HarvestRadius = Bind(area, "Harvest radius", 5f, "How far around the picked crop the area harvest reaches (m).", "5. Farming", new AcceptableValueRange<float>(1f, 10f), true);
-            Replant = Bind(area, "Replant", true, "After an area harvest, plant the same crop again where it was, if you carry a cultivator and seeds. Costs the same as planting.", "5. Farming");
-            ShowFarmCheck = Bind(area, "Farm check", true, "With the cultivator out, every crop around you gets its grow ring, and the ones that aren't growing say why.", "5. Farming", null, true);
-            AreaToolsEnabled = Bind(area, "Area tools", true, "Plant rows and grids of seeds, or hoe a bigger area, in one click. Each seed or tile costs the same as placing it yourself.", "Area Tools", null, false, "Enabled");
-            AreaModifier = Bind(area, "Area size modifier", KeyCode.LeftControl, "Hold while scrolling with the cultivator or hoe to change the area size. None = off.", "Area Tools", null, false, "Size modifier");
-            AreaTerrain = Bind(area, "Bigger hoe and cultivator", true, "Lets level, raise, path, paving and cultivate cover more tiles at once. A raised area is levelled flat afterwards.", "Area Tools");
-            SowStaminaMultiplier = Bind(area, "Stamina multiplier", 1f,
+            var farming = "5. Farming";
+            ShowPlantingPreview = Bind(farming, "Planting preview", true, "Whether a seed will grow where you aim, and why not.", "Farming", null, true);
+            ShowPlantSpacing = Bind(farming, "Show plant spacing", true, "The grow space of nearby plants. Red = not growing.", "Farming", null, true);
+            HarvestArea = Bind(farming, "Harvest area", true, "Hold the harvest key while picking a crop and every ripe crop of the same kind around it is picked too.", "5. Farming", null);
+            HarvestKey = Bind(farming, "Harvest key", KeyCode.LeftAlt, "Hold while picking to harvest an area. None = off.", "5. Farming");
+            HarvestRadius = Bind(farming, "Harvest radius", 5f, "How far around the picked crop the area harvest reaches (m).", "5. Farming", new AcceptableValueRange<float>(1f, 10f), true);
+            Replant = Bind(farming, "Replant", true, "After an area harvest, plant the same crop again where it was, if you carry a cultivator and seeds. Costs the same as planting.", "5. Farming");
+            ShowFarmCheck = Bind(farming, "Farm check", true, "With the cultivator out, every crop around you gets its grow ring, and the ones that aren't growing say why.", "5. Farming", null, true);
+            AreaToolsEnabled = Bind(farming, "Area tools", true, "Plant rows and grids of seeds, or hoe a bigger area, in one click. Each seed or tile costs the same as placing it yourself.", "Area Tools", null, false, "Enabled");
+            AreaModifier = Bind(farming, "Area size modifier", KeyCode.LeftControl, "Hold while scrolling with the cultivator or hoe to change the area size. None = off.", "Area Tools", null, false, "Size modifier");
+            AreaTerrain = Bind(farming, "Bigger hoe and cultivator", true, "Lets level, raise, path, paving and cultivate cover more tiles at once. A raised area is levelled flat afterwards.", "Area Tools");
+            SowStaminaMultiplier = Bind(farming, "Stamina multiplier", 1f,
                 "Stamina cost of planting. 0 = free, 1 = vanilla.",
                 "Stamina", new AcceptableValueRange<float>(0f, 1f), false, "Sowing multiplier");
-            MaxPlantGrid = Bind(area, "Max planting size", 5, "Largest row or grid side for planting.", "Area Tools", new AcceptableValueRange<int>(1, 5), true);
-            MaxHoeSize = Bind(area, "Max hoe size", 4, "Largest hoe and cultivator area, in tiles per side (each tile adds about one hoe radius).", "Area Tools", new AcceptableValueRange<int>(1, 4), true);
+            MaxPlantGrid = Bind(farming, "Max planting size", 5, "Largest row or grid side for planting.", "Area Tools", new AcceptableValueRange<int>(1, 5), true);
+            MaxHoeSize = Bind(farming, "Max hoe size", 4, "Largest hoe and cultivator area, in tiles per side (each tile adds about one hoe radius).", "Area Tools", new AcceptableValueRange<int>(1, 4), true);
 
-            var mapports = "6. Map and Portals";
-            MapWards = Bind(mapports, "Map: wards and stations", true,
+            var mapAndPortals = "6. Map and Portals";
+            MapWards = Bind(mapAndPortals, "Map: wards and stations", true,
                 "On the large map: ward areas (green = you may build, red = you may not, grey = off) and crafting stations' build range. Also a toggle on the map.", "6. Map and Portals", null, true);
-            MapPortals = Bind(mapports, "Map: portals", true,
+            MapPortals = Bind(mapAndPortals, "Map: portals", true,
                 "On the large map: a line between each pair of portals, unpaired ones in orange, tags when zoomed in. Also a toggle on the map.", "6. Map and Portals", null, true);
-            ShowPortalPairing = Bind(mapports, "Portal pairing", true, "Where a portal leads, or why it isn't connected.", "Portals", null, true, "Show pairing");
-            ShowTeleportBlockers = Bind(mapports, "Teleport blockers", true, "The items that stop you from using a portal.", "Portals", null, true, "Show teleport blockers");
-            EnableMarkerManager = Bind(mapports, "Marker manager", true,
+            ShowPortalPairing = Bind(mapAndPortals, "Portal pairing", true, "Where a portal leads, or why it isn't connected.", "Portals", null, true, "Show pairing");
+            ShowTeleportBlockers = Bind(mapAndPortals, "Teleport blockers", true, "The items that stop you from using a portal.", "Portals", null, true, "Show teleport blockers");
+            EnableMarkerManager = Bind(mapAndPortals, "Marker manager", true,
                 "Hold the modifier and use a cartography table to edit its markers.", "Cartography Table");
-            ManagerModifier = Bind(mapports, "Marker manager modifier", KeyCode.LeftShift,
+            ManagerModifier = Bind(mapAndPortals, "Marker manager modifier", KeyCode.LeftShift,
                 "Hold this when using a table to open the marker manager.", "Cartography Table", null, true);
-            MarkerImportMode = Bind(mapports, "Import markers", MarkerImport.Filtered,
+            MarkerImportMode = Bind(mapAndPortals, "Import markers", MarkerImport.Filtered,
                 "Which shared markers you take from a table. All = vanilla, Filtered = use the filters below, None = map only.", "Cartography Table");
-            SkipCrossedOutMarkers = Bind(mapports, "Skip crossed-out markers", true,
+            SkipCrossedOutMarkers = Bind(mapAndPortals, "Skip crossed-out markers", true,
                 "Filtered: skips crossed-out markers.", "Cartography Table", null, true);
-            UpdateSharedMarkers = Bind(mapports, "Update existing markers", true,
+            UpdateSharedMarkers = Bind(mapAndPortals, "Update existing markers", true,
                 "Updates shared markers you already have when they change. Your own markers are never touched.", "Cartography Table", null, true);
-            ShowImportSummary = Bind(mapports, "Show import summary", true, "How many markers were skipped or updated.", "Cartography Table", null, true);
-            DuplicateMergeDistance = Bind(mapports, "Merge duplicates within", 20f,
+            ShowImportSummary = Bind(mapAndPortals, "Show import summary", true, "How many markers were skipped or updated.", "Cartography Table", null, true);
+            DuplicateMergeDistance = Bind(mapAndPortals, "Merge duplicates within", 20f,
                 "Filtered: skips a marker if one with the same icon is this close (m). 0 = off.", "Cartography Table",
                 new AcceptableValueRange<float>(0f, 200f), true);
-            SkipMarkerTypes = Bind(mapports, "Skip marker types", "",
+            SkipMarkerTypes = Bind(mapAndPortals, "Skip marker types", "",
                 "Filtered: icons to never take, comma-separated (fire, house, hammer, dot, rune, Boss...).", "Cartography Table", null, true);
-            ManagerPermission = Bind(mapports, "Edit permission", EditPermission.BuilderOrWard,
+            ManagerPermission = Bind(mapAndPortals, "Edit permission", EditPermission.BuilderOrWard,
                 "Who can edit a table's markers. BuilderOrWard = the builder, ward members and admins. Others can still look.", "Cartography Table", null, true);
 
-            WelcomeShown = base.Config.Bind("1. General", "Welcome shown", false, new ConfigDescription(
+            WelcomeShown = Config.Bind(general, "Welcome shown", false, new ConfigDescription(
                 "The one-time welcome with the main keys has been shown.",
                 null, new ConfigurationManagerAttributes { Browsable = false }));
 
@@ -231,26 +231,26 @@ namespace NorseSense
             BuildDistance.SettingChanged += (s, e) => PlayerTweaks.Apply();
             PickupRange.SettingChanged += (s, e) => PlayerTweaks.Apply();
 
-            _spawnViewObject = new GameObject("NorseSense_SpawnView");
-            DontDestroyOnLoad(_spawnViewObject);
-            _spawnViewObject.AddComponent<SpawnView>();
-            _spawnViewObject.AddComponent<MapOverlay>();
-            _spawnViewObject.AddComponent<MapLayers>();
-            _spawnViewObject.AddComponent<RepairView>();
-            _spawnViewObject.AddComponent<ComfortView>();
-            _spawnViewObject.AddComponent<BuildHelpers>();
-            _spawnViewObject.AddComponent<PrecisionInfo>();
-            _spawnViewObject.AddComponent<RemovalPreview>();
-            _spawnViewObject.AddComponent<PlantPreview>();
-            _spawnViewObject.AddComponent<TerrainInfo>();
-            _spawnViewObject.AddComponent<PlacementInfo>();
-            _spawnViewObject.AddComponent<ComfortInfo>();
-            _spawnViewObject.AddComponent<Freecam>();
-            _spawnViewObject.AddComponent<AreaTools>();
-            _spawnViewObject.AddComponent<MassFarming>();
-            _spawnViewObject.AddComponent<MarkerManager>();
-            _spawnViewObject.AddComponent<LayoutMode>();
-            _spawnViewObject.AddComponent<ServerLimits>();
+            _featureObject = new GameObject("NorseSense_SpawnView");
+            DontDestroyOnLoad(_featureObject);
+            _featureObject.AddComponent<SpawnView>();
+            _featureObject.AddComponent<MapOverlay>();
+            _featureObject.AddComponent<MapLayers>();
+            _featureObject.AddComponent<RepairView>();
+            _featureObject.AddComponent<ComfortView>();
+            _featureObject.AddComponent<BuildHelpers>();
+            _featureObject.AddComponent<PrecisionInfo>();
+            _featureObject.AddComponent<RemovalPreview>();
+            _featureObject.AddComponent<PlantPreview>();
+            _featureObject.AddComponent<TerrainInfo>();
+            _featureObject.AddComponent<PlacementInfo>();
+            _featureObject.AddComponent<ComfortInfo>();
+            _featureObject.AddComponent<Freecam>();
+            _featureObject.AddComponent<AreaTools>();
+            _featureObject.AddComponent<MassFarming>();
+            _featureObject.AddComponent<MarkerManager>();
+            _featureObject.AddComponent<LayoutMode>();
+            _featureObject.AddComponent<ServerLimits>();
 
             _harmony = new Harmony(Guid);
             ModEnabled.SettingChanged += (s, e) => ApplyEnabled();
@@ -365,7 +365,7 @@ namespace NorseSense
                 BuildHelpers.FineOffset = 0f;
             }
             _patched = on;
-            _spawnViewObject.SetActive(on);
+            _featureObject.SetActive(on);
             PlayerTweaks.Apply();
             if (Player.m_localPlayer != null) Notify("Norse Sense", on ? "on" : "off", on);
             Logger.LogInfo(on ? "Enabled." : "Disabled: all patches removed.");
@@ -374,7 +374,7 @@ namespace NorseSense
         void OnDestroy()
         {
             _harmony?.UnpatchSelf();
-            if (_spawnViewObject != null) Destroy(_spawnViewObject);
+            if (_featureObject != null) Destroy(_featureObject);
         }
 
         void Update()
@@ -416,8 +416,8 @@ namespace NorseSense
         // Brief colored messages so on/off commands and state are easy to follow.
         internal static void Tell(string what, string text, Tone tone = Tone.None, bool center = false)
         {
-            string c = tone == Tone.Good ? "#9be07a" : tone == Tone.Bad ? "#ff6f55" : tone == Tone.Warn ? "#f0b04a" : "#b9ad98";
-            ((global::Character)Player.m_localPlayer)?.Message(center ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft,
+            string c = tone == Tone.Good ? Ui.Good : tone == Tone.Bad ? Ui.Bad : tone == Tone.Warn ? Ui.Warn : Ui.Muted;
+            Player.m_localPlayer?.Message(center ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft,
                 $"<color=#e8c77e>{what}</color>: <color={c}>{text}</color>");
         }
 
